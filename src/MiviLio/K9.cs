@@ -99,6 +99,7 @@ internal static class K9
                 if (d._head != null) d._headRot = d._head.localRotation;
                 if (d._tail != null) d._tailRot = d._tail.localRotation;
                 d._modelPos = d._model.localPosition;
+                Vest(d._root, d._body, d._model, new Color(0.06f, 0.09f, 0.20f));
                 d._sitPose = PetSit.Measure(d._body, d._legs, 31f);
                 // Seeded here so the first speed sample in Tick is near zero instead of a jump
                 // from the origin.

@@ -199,6 +199,7 @@ namespace MiviLio
                 if (_head != null) _headRot = _head.localRotation;
                 if (_tail != null) _tailRot = _tail.localRotation;
                 _modelPos = _model.localPosition;
+                if (Breed.K9) K9.Vest(Root, _body, _model, new Color(0.06f, 0.09f, 0.2f));
 
                 // Animate reads Ok, LegLen, Front, Back, BackScale, Drop and Pitch from this
                 // measured pose; the last argument differs by breed.

@@ -1,10 +1,10 @@
 /*
  * Starts the mod and drives it each frame; the file also holds PetSit, which works out a sitting
  * pose from a pet's body and leg positions. OnInitializeMelon hooks the load, save and unload
- * events, the notification patch and the store supplies, and it sets _ok only if that setup gets
- * through. OnUpdate runs the menu and supply steps on every frame. The pet, drawing and app steps
- * run only when _ok is set and a game is in progress, and their errors are logged at most once
- * every 30 seconds.
+ * events, the notification patch, the police dogs and the store supplies, and it sets _ok only if
+ * that setup gets through. OnUpdate runs the menu and supply steps on every frame. The pet, police
+ * dog, drawing and app steps run only when _ok is set and a game is in progress, and their errors
+ * are logged at most once every 30 seconds.
  */
 using MelonLoader;
 using MiviLio.ElleFen;
@@ -48,6 +48,7 @@ public class PetsCore : MelonMod
             Silent.Init(this); // phone notifications without the buzz sound
             // A failure to start Drawn is ignored and does not stop the rest of the setup.
             try { Drawn.Init(); } catch { }
+            try { K9.Init(this); } catch (System.Exception ex) { Log.Warning("Police dogs couldn't start: " + ex.Message); }
 
             // The pet beds and other supplies are items in the hardware stores.
             try { Supplies.Init(this); } catch (System.Exception ex) { Log.Warning("Pet supplies couldn't start: " + ex.Message); }
@@ -73,9 +74,9 @@ public class PetsCore : MelonMod
         try { MenuDog.Tick(); } catch { }
         try { Supplies.Update(); } catch { }
         if (!_ok || !FortifyApi.InGame) return;
-        // One try covers all four calls, so an exception in one skips the ones after it for that
+        // One try covers all five calls, so an exception in one skips the ones after it for that
         // frame.
-        try { FortifyApi.Frame(); Pets.Update(); Drawn.Update(); PetsApp.Tick(); }
+        try { FortifyApi.Frame(); Pets.Update(); K9.Update(); Drawn.Update(); PetsApp.Tick(); }
         catch (System.Exception ex)
         {
             // For example, an error at 10 s is logged and one at 25 s is dropped, because 15 is
