@@ -27,7 +27,7 @@ public class SuppliesTests
     };
 
     // Job 8: buy a bowl set, put it down, save, load, the pet eats there, pick it up.
-    [Fact(Skip = "in progress")]
+    [Fact]
     public void BoughtBowlsArePlacedSavedLoadedEatenFromAndPickedUp()
     {
         var mod = Start("bowls");
@@ -52,6 +52,7 @@ public class SuppliesTests
         HostWorld.SaveGame();
         HostWorld.ExitToMenu(mod);
         Assert.Empty(Placement.All);
+        World(500f);
         HostWorld.LoadGame(mod, "bowls");
         HostWorld.Frame(mod);
         placed = Assert.Single(Placement.All);
@@ -72,7 +73,7 @@ public class SuppliesTests
     }
 
     // Job 4: "Next bed" goes starter -> nearer bed -> farther bed -> starter, skipping another pet's bed.
-    [Fact(Skip = "in progress")]
+    [Fact]
     public void NextBedCyclesTheFreeBedsNearThePet()
     {
         var mod = Start("beds");
@@ -170,6 +171,7 @@ public class SuppliesTests
         var file = Path.Combine(MelonEnvironment.UserDataDirectory, "MiviLioupplies", "yaw.json");
         Assert.Contains("\"Text\":\"owner\"", File.ReadAllText(file));
         HostWorld.ExitToMenu(mod);
+        World(500f);
         HostWorld.LoadGame(mod, "yaw");
         HostWorld.Frame(mod);
         Assert.Equal("owner", Assert.Single(Placement.All).Text);
@@ -185,12 +187,18 @@ public class SuppliesTests
         var mod = new PetsCore();
         MelonMod.Register(mod);
         mod.OnInitializeMelon();
-        HostWorld.AddHardwareStores();
-        HostWorld.MakePlayer(Vector3.zero, 10000f, cash);
-        HostWorld.AddProperty("home", "Home", new Vector3(0f, 0f, 8f), true);
+        World(cash);
         HostWorld.LoadGame(mod, save);
         HostWorld.Frames(mod, 2);
         return mod;
+    }
+
+    /// <summary>What a loaded game has: both stores, the player at the origin, an owned home nearby.</summary>
+    private static void World(float cash)
+    {
+        HostWorld.AddHardwareStores();
+        HostWorld.MakePlayer(Vector3.zero, 10000f, cash);
+        HostWorld.AddProperty("home", "Home", new Vector3(0f, 0f, 8f), true);
     }
 
     /// <summary>Turns the player toward the spot and points the camera at it.</summary>

@@ -41,10 +41,9 @@ namespace UnityEngine
             frameCount++;
         }
 
+        // The clocks go on: in one process they never run back, and the mod's timers are static.
         public static void ResetForHost()
         {
-            time = unscaledTime = realtimeSinceStartup = 0f;
-            frameCount = 0;
             deltaTime = unscaledDeltaTime = DefaultDeltaTime;
             timeScale = 1f;
         }
