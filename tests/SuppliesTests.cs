@@ -180,7 +180,7 @@ public class SuppliesTests
     // ---- helpers -----------------------------------------------------------------------------
 
     /// <summary>The mod started as the loader does, a player at the origin with an owned home nearby, both hardware stores and a loaded save.</summary>
-    private static PetsCore Start(string save, float cash = 500f)
+    internal static PetsCore Start(string save, float cash = 500f)
     {
         HostWorld.Reset();
         MelonEnvironment.UserDataDirectory = Path.Combine(Path.GetTempPath(), "MiviLioTests", Guid.NewGuid().ToString("N"));
@@ -194,7 +194,7 @@ public class SuppliesTests
     }
 
     /// <summary>What a loaded game has: both stores, the player at the origin, an owned home nearby.</summary>
-    private static void World(float cash)
+    internal static void World(float cash)
     {
         HostWorld.AddHardwareStores();
         HostWorld.MakePlayer(Vector3.zero, 10000f, cash);
@@ -202,7 +202,7 @@ public class SuppliesTests
     }
 
     /// <summary>Turns the player toward the spot and points the camera at it.</summary>
-    private static void Aim(Vector3 at)
+    internal static void Aim(Vector3 at)
     {
         var player = Player.Local.transform;
         var flat = at - player.position; flat.y = 0f;
@@ -210,7 +210,7 @@ public class SuppliesTests
         Camera.main.transform.LookAt(at);
     }
 
-    private static void Hold(string id)
+    internal static void Hold(string id)
     {
         var inv = PlayerInventory.Instance;
         var slots = inv.hotbarSlots.ToArray();
@@ -225,7 +225,7 @@ public class SuppliesTests
         HostWorld.Frame(mod);
     }
 
-    private static bool Until(PetsCore mod, Func<bool> done, float seconds, float dt = 1f / 30f)
+    internal static bool Until(PetsCore mod, Func<bool> done, float seconds, float dt = 1f / 30f)
     {
         for (float t = 0f; t < seconds; t += dt)
         {
