@@ -27,6 +27,8 @@ namespace Stubs
         public static void Reset()
         {
             PhoneApp.Created.Clear();
+            // A new process: no patches from the mod's Harmony instance are left.
+            new HarmonyLib.Harmony("MiviLio.host").UnpatchAll("MiviLio.host");
             Object.DestroyAllForHost();
             Time.ResetForHost();
             Input.Clear();

@@ -44,7 +44,7 @@ public class PetsTests
         Assert.Equal(500f, MoneyManager.Instance.cashBalance);
         var rex = Assert.Single(Pets.All);
         // Within 30 m of home the pet stands 2 m in front of the player, with its station there.
-        Assert.True(Vector3.Distance(new Vector3(0f, 0f, 2f), rex.Root.position) < 0.1f, rex.Root.position.ToString());
+        Assert.True(Vector3.Distance(new Vector3(0f, 0f, 2f), new Vector3(rex.Data.X, rex.Data.Y, rex.Data.Z)) < 0.01f);
         var station = GameObject.Find("PetStation_Rex").transform;
         Assert.Equal(new[] { "Food", "Water", "Bed", "Toy" }, new[] { "Food", "Water", "Bed", "Toy" }.Where(n => station.Find(n) != null));
         Assert.Contains(NotificationsManager.Shown, n => n.subtitle == "Rex the German Shepherd is waiting at Home, with food and water bowls, a bed and a toy.");

@@ -112,7 +112,20 @@ namespace UnityEngine
 
         private static IEnumerable<Collider> Colliders()
         {
-            foreach (Object o in Object.AllLive) if (o is Collider c) yield return c;
+            foreach (Object o in Object.AllLive) if (o is Collider c && c != _ground) yield return c;
+        }
+
+        // The ground plane's collider, as the ground hits report it; made again once a reset has destroyed it.
+        private static Collider _ground;
+        private static Collider Ground
+        {
+            get
+            {
+                if (_ground != null) return _ground;
+                var go = new GameObject("Ground");
+                Object.DontDestroyOnLoad(go);
+                return _ground = go.AddComponent<Collider>();
+            }
         }
 
         // Every hit along the ray, nearest first: the ground plane (layer 0, from above only) and collider boxes the ray enters.
@@ -124,7 +137,7 @@ namespace UnityEngine
             if ((layerMask & 1) != 0 && dir.y < 0f && origin.y >= 0f)
             {
                 float t = origin.y / -dir.y;
-                if (t <= maxDistance) hits.Add(new RaycastHit { point = new Vector3(origin.x + dir.x * t, 0f, origin.z + dir.z * t), normal = Vector3.up, distance = t });
+                if (t <= maxDistance) hits.Add(new RaycastHit { point = new Vector3(origin.x + dir.x * t, 0f, origin.z + dir.z * t), normal = Vector3.up, distance = t, collider = Ground });
             }
             var ray = new Ray(origin, dir);
             foreach (Collider c in Colliders())
