@@ -55,6 +55,7 @@ internal static class Program
             HostWorld.Frames(mod, 60);
         }
         foreach (var p in Pets.All) Console.WriteLine("  pet: " + p.Describe());
+        Console.WriteLine("  police: " + K9.DevState());
 
         Step("The game saves");
         HostWorld.SaveGame();
