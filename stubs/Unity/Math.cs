@@ -267,23 +267,7 @@ namespace UnityEngine
 
         public void Set(float newX, float newY) { x = newX; y = newY; }
 
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-        public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y));
-        public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y));
-
-        public static Vector2 MoveTowards(Vector2 current, Vector2 target, float maxDistanceDelta)
-        {
-            Vector2 d = target - current;
-            float dist = d.magnitude;
-            if (dist <= maxDistanceDelta || dist == 0f) return target;
-            return current + d / dist * maxDistanceDelta;
-        }
-
-        public static Vector2 ClampMagnitude(Vector2 v, float maxLength) =>
-            v.sqrMagnitude > maxLength * maxLength ? v.normalized * maxLength : v;
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
@@ -362,17 +346,6 @@ namespace UnityEngine
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
 
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-        {
-            Vector3 d = target - current;
-            float dist = d.magnitude;
-            if (dist <= maxDistanceDelta || dist == 0f) return target;
-            return current + d / dist * maxDistanceDelta;
-        }
-
-        public static Vector3 ClampMagnitude(Vector3 v, float maxLength) =>
-            v.sqrMagnitude > maxLength * maxLength ? v.normalized * maxLength : v;
-
         public static Vector3 Project(Vector3 v, Vector3 onNormal)
         {
             float sqr = Dot(onNormal, onNormal);
@@ -417,39 +390,6 @@ namespace UnityEngine
             }
             Vector3 dir = Quaternion.AngleAxis(angle * t * Mathf.Rad2Deg, axis.normalized) * na;
             return dir * Mathf.LerpUnclamped(ma, mb, t);
-        }
-
-        public static Vector3 RotateTowards(Vector3 current, Vector3 target, float maxRadiansDelta, float maxMagnitudeDelta)
-        {
-            float mc = current.magnitude, mt = target.magnitude;
-            if (mc < kEpsilon || mt < kEpsilon) return MoveTowards(current, target, maxMagnitudeDelta);
-            float angle = Mathf.Acos(Mathf.Clamp(Dot(current / mc, target / mt), -1f, 1f));
-            float t = angle > 1e-6f ? Mathf.Min(1f, maxRadiansDelta / angle) : 1f;
-            Vector3 dir = Slerp(current / mc, target / mt, t).normalized;
-            return dir * Mathf.MoveTowards(mc, mt, maxMagnitudeDelta);
-        }
-
-        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed = Mathf.Infinity) =>
-            SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
-
-        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
-        {
-            smoothTime = Mathf.Max(0.0001f, smoothTime);
-            float omega = 2f / smoothTime;
-            float x = omega * deltaTime;
-            float exp = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
-            Vector3 change = ClampMagnitude(current - target, maxSpeed * smoothTime);
-            Vector3 originalTo = target;
-            target = current - change;
-            Vector3 temp = (currentVelocity + omega * change) * deltaTime;
-            currentVelocity = (currentVelocity - omega * temp) * exp;
-            Vector3 output = target + (change + temp) * exp;
-            if (Dot(originalTo - current, output - originalTo) > 0f)
-            {
-                output = originalTo;
-                currentVelocity = deltaTime > 0f ? (output - originalTo) / deltaTime : zero;
-            }
-            return output;
         }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
