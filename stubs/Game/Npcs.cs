@@ -63,10 +63,7 @@ namespace Il2CppScheduleOne.Police
 {
     public class FootPatrolBehaviour : NPCBehaviour { }
 
-    public class BodySearchBehaviour : NPCBehaviour
-    {
-        public string TargetPlayerCode;
-    }
+    public class BodySearchBehaviour : NPCBehaviour { }
 
     public class PoliceOfficer : NPC
     {
@@ -81,7 +78,6 @@ namespace Il2CppScheduleOne.Police
         {
             BodySearches.Add((ID, playerCode));
             if (BodySearchBehaviour == null || !BodySearchBehaviour.Enabled) return;
-            BodySearchBehaviour.TargetPlayerCode = playerCode;
             BodySearchBehaviour.Active = true;
         }
     }

@@ -89,17 +89,5 @@ namespace Il2CppScheduleOne.PlayerScripts
             foreach (var s in hotbarSlots) if (s.ItemInstance != null && s.ItemInstance.ID == id) n += s.Quantity;
             return n;
         }
-
-        public void RemoveAmountOfItem(string id, int quantity)
-        {
-            foreach (var s in hotbarSlots)
-            {
-                if (quantity <= 0) return;
-                if (s.ItemInstance == null || s.ItemInstance.ID != id) continue;
-                int n = Mathf.Min(quantity, s.Quantity);
-                s.ChangeQuantity(-n);
-                quantity -= n;
-            }
-        }
     }
 }

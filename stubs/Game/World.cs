@@ -10,13 +10,11 @@ namespace Il2CppScheduleOne.Property
 
         public string PropertyCode;
         public string PropertyName;
-        public bool IsOwned;
         public Transform SpawnPoint;
         public Transform InteriorSpawnPoint;
 
         public void SetOwned()
         {
-            IsOwned = true;
             if (!OwnedProperties.Contains(this)) OwnedProperties.Add(this);
         }
     }
@@ -27,9 +25,7 @@ namespace Il2CppScheduleOne.CharacterCreator
     // The screen is its GameObject: shown while open.
     public class CharacterCreator : MonoBehaviour
     {
-        public bool IsOpen;
-
-        public void Open() { IsOpen = true; gameObject.SetActive(true); }
-        public void Close() { IsOpen = false; gameObject.SetActive(false); }
+        public void Open() => gameObject.SetActive(true);
+        public void Close() => gameObject.SetActive(false);
     }
 }

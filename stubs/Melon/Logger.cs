@@ -9,9 +9,7 @@ namespace MelonLoader
         // Every logged line, e.g. "[Warning] text".
         public static readonly List<string> Lines = new List<string>();
 
-        public static void Msg(string text) => Write("Msg", null, text);
         public static void Warning(string text) => Write("Warning", null, text);
-        public static void Error(string text) => Write("Error", null, text);
 
         private static void Write(string level, string source, string text)
         {

@@ -26,7 +26,6 @@ namespace S1API.PhoneApp
         protected virtual void OnDestroyed() { }
 
         public void Open() { if (_container != null) _container.SetActive(true); }
-        public void Close() { if (_container != null) _container.SetActive(false); }
         public bool IsOpen() => _container != null && _container.activeSelf;
 
         // Host call: makes each app class of the registered mods that this world doesn't have yet; its screen starts closed.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.AI
 {
-    public enum ObstacleAvoidanceType { NoObstacleAvoidance = 0, LowQualityObstacleAvoidance = 1, MedQualityObstacleAvoidance = 2, GoodQualityObstacleAvoidance = 3, HighQualityObstacleAvoidance = 4 }
+    public enum ObstacleAvoidanceType { NoObstacleAvoidance = 0 }
 
     public struct NavMeshHit
     {

@@ -48,7 +48,6 @@ namespace UnityEngine
         private static GUISkin _skin;
         public static GUISkin skin => _skin != null ? _skin : (_skin = ScriptableObject.CreateInstance<GUISkin>());
 
-        public static void Label(Rect position, string text) => Labels.Add((position, text ?? ""));
         public static void Label(Rect position, string text, GUIStyle style) => Labels.Add((position, text ?? ""));
     }
 }

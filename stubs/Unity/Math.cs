@@ -10,7 +10,6 @@ namespace UnityEngine
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
         public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
         public static readonly float Epsilon = float.Epsilon;
 
         public static float Sin(float f) => (float)Math.Sin(f);
@@ -18,13 +17,8 @@ namespace UnityEngine
         public static float Tan(float f) => (float)Math.Tan(f);
         public static float Asin(float f) => (float)Math.Asin(f);
         public static float Acos(float f) => (float)Math.Acos(f);
-        public static float Atan(float f) => (float)Math.Atan(f);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
-        public static float Pow(float f, float p) => (float)Math.Pow(f, p);
-        public static float Exp(float p) => (float)Math.Exp(p);
-        public static float Log(float f) => (float)Math.Log(f);
-        public static float Log10(float f) => (float)Math.Log10(f);
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int v) => Math.Abs(v);
         public static float Min(float a, float b) => a < b ? a : b;
@@ -32,29 +26,9 @@ namespace UnityEngine
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
 
-        public static float Min(params float[] values)
-        {
-            if (values.Length == 0) return 0f;
-            float m = values[0];
-            for (int i = 1; i < values.Length; i++) if (values[i] < m) m = values[i];
-            return m;
-        }
-
-        public static float Max(params float[] values)
-        {
-            if (values.Length == 0) return 0f;
-            float m = values[0];
-            for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
-            return m;
-        }
-
         // Round half to even, as Math.Round does.
         public static float Round(float f) => (float)Math.Round(f);
         public static int RoundToInt(float f) => (int)Math.Round(f);
-        public static float Floor(float f) => (float)Math.Floor(f);
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
-        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
 
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
@@ -65,115 +39,14 @@ namespace UnityEngine
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
         public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
 
-        public static float LerpAngle(float a, float b, float t)
-        {
-            float delta = Repeat(b - a, 360f);
-            if (delta > 180f) delta -= 360f;
-            return a + delta * Clamp01(t);
-        }
-
         public static float MoveTowards(float current, float target, float maxDelta) =>
             Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
-
-        public static float MoveTowardsAngle(float current, float target, float maxDelta)
-        {
-            float delta = DeltaAngle(current, target);
-            if (-maxDelta < delta && delta < maxDelta) return target;
-            return MoveTowards(current, current + delta, maxDelta);
-        }
-
-        public static float DeltaAngle(float current, float target)
-        {
-            float delta = Repeat(target - current, 360f);
-            if (delta > 180f) delta -= 360f;
-            return delta;
-        }
-
-        public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-
-        public static float PingPong(float t, float length)
-        {
-            t = Repeat(t, length * 2f);
-            return length - Abs(t - length);
-        }
 
         public static float SmoothStep(float from, float to, float t)
         {
             t = Clamp01(t);
             t = -2f * t * t * t + 3f * t * t;
             return to * t + from * (1f - t);
-        }
-
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed = Infinity) =>
-            SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
-
-        // Critically damped spring (Game Programming Gems 4, ch. 1.10).
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
-        {
-            smoothTime = Max(0.0001f, smoothTime);
-            float omega = 2f / smoothTime;
-            float x = omega * deltaTime;
-            float exp = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
-            float change = current - target;
-            float originalTo = target;
-            float maxChange = maxSpeed * smoothTime;
-            change = Clamp(change, -maxChange, maxChange);
-            target = current - change;
-            float temp = (currentVelocity + omega * change) * deltaTime;
-            currentVelocity = (currentVelocity - omega * temp) * exp;
-            float output = target + (change + temp) * exp;
-            if (originalTo - current > 0f == output > originalTo)
-            {
-                output = originalTo;
-                currentVelocity = deltaTime > 0f ? (output - originalTo) / deltaTime : 0f;
-            }
-            return output;
-        }
-
-        public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
-
-        // Classic 2D gradient noise around 0.5: lattice points give exactly 0.5.
-        private static readonly int[] Perm = BuildPerm();
-
-        private static int[] BuildPerm()
-        {
-            var p = new int[512];
-            var rng = new System.Random(1337);
-            var baseP = new int[256];
-            for (int i = 0; i < 256; i++) baseP[i] = i;
-            for (int i = 255; i > 0; i--) { int j = rng.Next(i + 1); (baseP[i], baseP[j]) = (baseP[j], baseP[i]); }
-            for (int i = 0; i < 512; i++) p[i] = baseP[i & 255];
-            return p;
-        }
-
-        private static float Fade(float t) => t * t * t * (t * (t * 6f - 15f) + 10f);
-
-        private static float Grad(int hash, float x, float y)
-        {
-            switch (hash & 7)
-            {
-                case 0: return x + y;
-                case 1: return -x + y;
-                case 2: return x - y;
-                case 3: return -x - y;
-                case 4: return x;
-                case 5: return -x;
-                case 6: return y;
-                default: return -y;
-            }
-        }
-
-        public static float PerlinNoise(float x, float y)
-        {
-            int xi = FloorToInt(x) & 255, yi = FloorToInt(y) & 255;
-            float xf = x - Floor(x), yf = y - Floor(y);
-            float u = Fade(xf), v = Fade(yf);
-            int aa = Perm[Perm[xi] + yi], ab = Perm[Perm[xi] + yi + 1];
-            int ba = Perm[Perm[xi + 1] + yi], bb = Perm[Perm[xi + 1] + yi + 1];
-            float x1 = LerpUnclamped(Grad(aa, xf, yf), Grad(ba, xf - 1f, yf), u);
-            float x2 = LerpUnclamped(Grad(ab, xf, yf - 1f), Grad(bb, xf - 1f, yf - 1f), u);
-            // The raw value lies within about ±1; halved and centred it stays in 0..1.
-            return Clamp01(0.5f + 0.5f * LerpUnclamped(x1, x2, v));
         }
     }
 
@@ -220,41 +93,17 @@ namespace UnityEngine
                 return new Vector2(Mathf.Cos(angle) * r, Mathf.Sin(angle) * r);
             }
         }
-
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                float z = Range(-1f, 1f), angle = Range(0f, 2f * Mathf.PI), r = Mathf.Sqrt(1f - z * z);
-                return new Vector3(Mathf.Cos(angle) * r, Mathf.Sin(angle) * r, z);
-            }
-        }
-
-        public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
-
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 
-    public struct Vector2 : IEquatable<Vector2>, IFormattable
+    public struct Vector2
     {
         public float x, y;
 
         public Vector2(float x, float y) { this.x = x; this.y = y; }
 
-        public float this[int i]
-        {
-            get => i == 0 ? x : i == 1 ? y : throw new IndexOutOfRangeException("Invalid Vector2 index!");
-            set { if (i == 0) x = value; else if (i == 1) y = value; else throw new IndexOutOfRangeException("Invalid Vector2 index!"); }
-        }
-
         public static Vector2 zero => new Vector2(0f, 0f);
         public static Vector2 one => new Vector2(1f, 1f);
-        public static Vector2 up => new Vector2(0f, 1f);
-        public static Vector2 down => new Vector2(0f, -1f);
-        public static Vector2 left => new Vector2(-1f, 0f);
-        public static Vector2 right => new Vector2(1f, 0f);
 
-        public float sqrMagnitude => x * x + y * y;
         public float magnitude => Mathf.Sqrt(x * x + y * y);
 
         public Vector2 normalized { get { var v = this; v.Normalize(); return v; } }
@@ -265,34 +114,14 @@ namespace UnityEngine
             this = m > 1e-5f ? this / m : zero;
         }
 
-        public void Set(float newX, float newY) { x = newX; y = newY; }
-
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
 
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-
-        public bool Equals(Vector2 other) => x.Equals(other.x) && y.Equals(other.y);
-        public override bool Equals(object obj) => obj is Vector2 v && Equals(v);
-        public override int GetHashCode() => HashCode.Combine(x, y);
-        public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
-        public string ToString(string format, IFormatProvider provider)
-        {
-            if (string.IsNullOrEmpty(format)) format = "F2";
-            provider ??= CultureInfo.InvariantCulture;
-            return "(" + x.ToString(format, provider) + ", " + y.ToString(format, provider) + ")";
-        }
     }
 
     public struct Vector3 : IEquatable<Vector3>, IFormattable
@@ -301,7 +130,6 @@ namespace UnityEngine
         public float x, y, z;
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
 
         public float this[int i]
         {
@@ -317,8 +145,6 @@ namespace UnityEngine
         public static Vector3 right => new Vector3(1f, 0f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
         public static Vector3 back => new Vector3(0f, 0f, -1f);
-        public static Vector3 positiveInfinity => new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-        public static Vector3 negativeInfinity => new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
 
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => Mathf.Sqrt(x * x + y * y + z * z);
@@ -332,25 +158,13 @@ namespace UnityEngine
             return m > kEpsilon ? v / m : zero;
         }
 
-        public void Set(float newX, float newY, float newZ) { x = newX; y = newY; z = newZ; }
-        public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
-
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static float Magnitude(Vector3 v) => v.magnitude;
-        public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z));
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-
-        public static Vector3 Project(Vector3 v, Vector3 onNormal)
-        {
-            float sqr = Dot(onNormal, onNormal);
-            return sqr < Mathf.Epsilon ? zero : onNormal * (Dot(v, onNormal) / sqr);
-        }
 
         public static Vector3 ProjectOnPlane(Vector3 v, Vector3 planeNormal)
         {
@@ -358,19 +172,11 @@ namespace UnityEngine
             return sqr < Mathf.Epsilon ? v : v - planeNormal * (Dot(v, planeNormal) / sqr);
         }
 
-        public static Vector3 Reflect(Vector3 direction, Vector3 normal) => direction - 2f * Dot(normal, direction) * normal;
-
         public static float Angle(Vector3 from, Vector3 to)
         {
             float denominator = Mathf.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
             if (denominator < 1e-15f) return 0f;
             return Mathf.Acos(Mathf.Clamp(Dot(from, to) / denominator, -1f, 1f)) * Mathf.Rad2Deg;
-        }
-
-        public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis)
-        {
-            float angle = Angle(from, to);
-            return Dot(axis, Cross(from, to)) < 0f ? -angle : angle;
         }
 
         // Turns the direction of a toward b while the length goes from |a| to |b|.
@@ -396,7 +202,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < kEpsilon * kEpsilon;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -405,7 +210,6 @@ namespace UnityEngine
         public override bool Equals(object obj) => obj is Vector3 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z);
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider provider)
         {
             if (string.IsNullOrEmpty(format)) format = "F2";
@@ -414,57 +218,15 @@ namespace UnityEngine
         }
     }
 
-    public struct Vector4 : IEquatable<Vector4>, IFormattable
+    public struct Vector4
     {
         public float x, y, z, w;
 
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public Vector4(float x, float y, float z) { this.x = x; this.y = y; this.z = z; w = 0f; }
-
-        public float this[int i]
-        {
-            get => i == 0 ? x : i == 1 ? y : i == 2 ? z : i == 3 ? w : throw new IndexOutOfRangeException("Invalid Vector4 index!");
-            set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else if (i == 3) w = value; else throw new IndexOutOfRangeException("Invalid Vector4 index!"); }
-        }
-
-        public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
-        public static Vector4 one => new Vector4(1f, 1f, 1f, 1f);
-        public float sqrMagnitude => x * x + y * y + z * z + w * w;
-        public float magnitude => Mathf.Sqrt(sqrMagnitude);
-        public Vector4 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-
-        public static float Dot(Vector4 a, Vector4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-        public static Vector4 Lerp(Vector4 a, Vector4 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-
-        public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
-        public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-        public static Vector4 operator -(Vector4 a) => new Vector4(-a.x, -a.y, -a.z, -a.w);
-        public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
-        public static Vector4 operator *(float d, Vector4 a) => a * d;
-        public static Vector4 operator /(Vector4 a, float d) => new Vector4(a.x / d, a.y / d, a.z / d, a.w / d);
-        public static bool operator ==(Vector4 a, Vector4 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-        public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
-
-        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
-        public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-        public static implicit operator Vector4(Vector2 v) => new Vector4(v.x, v.y, 0f, 0f);
-        public static implicit operator Vector2(Vector4 v) => new Vector2(v.x, v.y);
-
-        public bool Equals(Vector4 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
-        public override bool Equals(object obj) => obj is Vector4 v && Equals(v);
-        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-        public override string ToString() => ToString(null, null);
-        public string ToString(string format, IFormatProvider provider)
-        {
-            if (string.IsNullOrEmpty(format)) format = "F2";
-            provider ??= CultureInfo.InvariantCulture;
-            return "(" + x.ToString(format, provider) + ", " + y.ToString(format, provider) + ", " + z.ToString(format, provider) + ", " + w.ToString(format, provider) + ")";
-        }
     }
 
-    public struct Quaternion : IEquatable<Quaternion>, IFormattable
+    public struct Quaternion
     {
-        public const float kEpsilon = 1e-6f;
         public float x, y, z, w;
 
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
@@ -488,9 +250,6 @@ namespace UnityEngine
                 (xy + wz) * v.x + (1f - (xx + zz)) * v.y + (yz - wx) * v.z,
                 (xz - wy) * v.x + (yz + wx) * v.y + (1f - (xx + yy)) * v.z);
         }
-
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 1f - kEpsilon;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
@@ -529,7 +288,6 @@ namespace UnityEngine
                 }
                 return new Vector3(Wrap360(ex * Mathf.Rad2Deg), Wrap360(ey * Mathf.Rad2Deg), Wrap360(ez * Mathf.Rad2Deg));
             }
-            set => this = Euler(value);
         }
 
         private static float Wrap360(float a)
@@ -538,10 +296,6 @@ namespace UnityEngine
             if (a < 0f) a += 360f;
             return a >= 360f ? 0f : a;
         }
-
-        public Quaternion normalized => Normalize(this);
-
-        public void Normalize() { this = Normalize(this); }
 
         public static Quaternion Normalize(Quaternion q)
         {
@@ -553,12 +307,6 @@ namespace UnityEngine
         {
             float n = Dot(q, q);
             return n < Mathf.Epsilon ? identity : new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
-        }
-
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float dot = Mathf.Min(Mathf.Abs(Dot(a, b)), 1f);
-            return dot > 1f - kEpsilon ? 0f : Mathf.Acos(dot) * 2f * Mathf.Rad2Deg;
         }
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
@@ -634,43 +382,14 @@ namespace UnityEngine
             return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
         }
 
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-
         public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
         {
             if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
             return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
         }
-
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-        {
-            float angle = Angle(from, to);
-            if (angle == 0f) return to;
-            return SlerpUnclamped(from, to, Mathf.Min(1f, maxDegreesDelta / angle));
-        }
-
-        public void ToAngleAxis(out float angle, out Vector3 axis)
-        {
-            Quaternion q = Normalize(this);
-            if (q.w < 0f) q = new Quaternion(-q.x, -q.y, -q.z, -q.w);
-            angle = 2f * Mathf.Acos(Mathf.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
-            float s = Mathf.Sqrt(1f - q.w * q.w);
-            axis = s < 1e-6f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
-        }
-
-        public bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
-        public override bool Equals(object obj) => obj is Quaternion q && Equals(q);
-        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-        public override string ToString() => ToString(null, null);
-        public string ToString(string format, IFormatProvider provider)
-        {
-            if (string.IsNullOrEmpty(format)) format = "F5";
-            provider ??= CultureInfo.InvariantCulture;
-            return "(" + x.ToString(format, provider) + ", " + y.ToString(format, provider) + ", " + z.ToString(format, provider) + ", " + w.ToString(format, provider) + ")";
-        }
     }
 
-    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    public struct Matrix4x4
     {
         // Fields named mRowColumn.
         public float m00, m10, m20, m30;
@@ -720,27 +439,6 @@ namespace UnityEngine
         }
 
         public static Matrix4x4 zero => default;
-        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-
-        public Vector4 GetColumn(int i) => new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]);
-        public Vector4 GetRow(int i) => new Vector4(this[i, 0], this[i, 1], this[i, 2], this[i, 3]);
-        public void SetColumn(int i, Vector4 c) { this[0, i] = c.x; this[1, i] = c.y; this[2, i] = c.z; this[3, i] = c.w; }
-        public void SetRow(int i, Vector4 r) { this[i, 0] = r.x; this[i, 1] = r.y; this[i, 2] = r.z; this[i, 3] = r.w; }
-
-        public static Matrix4x4 Translate(Vector3 v)
-        {
-            Matrix4x4 m = identity;
-            m.m03 = v.x; m.m13 = v.y; m.m23 = v.z;
-            return m;
-        }
-
-        public static Matrix4x4 Scale(Vector3 v) => new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1f };
-
-        public static Matrix4x4 Rotate(Quaternion q)
-        {
-            Vector3 r = q * Vector3.right, u = q * Vector3.up, f = q * Vector3.forward;
-            return new Matrix4x4(new Vector4(r.x, r.y, r.z, 0f), new Vector4(u.x, u.y, u.z, 0f), new Vector4(f.x, f.y, f.z, 0f), new Vector4(0f, 0f, 0f, 1f));
-        }
 
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
@@ -757,38 +455,10 @@ namespace UnityEngine
             return r;
         }
 
-        public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
-            m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
-            m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-            m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
-            m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector4 r = this * new Vector4(p.x, p.y, p.z, 1f);
-            float w = r.w == 0f ? 1f : 1f / r.w;
-            return new Vector3(r.x * w, r.y * w, r.z * w);
-        }
-
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                Matrix4x4 r = default;
-                for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i];
-                return r;
-            }
-        }
 
         // Gauss-Jordan elimination; a singular matrix gives zero, as Unity.
         public Matrix4x4 inverse
@@ -821,108 +491,43 @@ namespace UnityEngine
                 return m;
             }
         }
-
-        public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
-
-        public Quaternion rotation => Quaternion.LookRotation(GetColumn(2), GetColumn(1));
-
-        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
-        {
-            float f = 1f / Mathf.Tan(fov * Mathf.Deg2Rad * 0.5f);
-            return new Matrix4x4
-            {
-                m00 = f / aspect, m11 = f,
-                m22 = -(zFar + zNear) / (zFar - zNear), m23 = -2f * zFar * zNear / (zFar - zNear),
-                m32 = -1f
-            };
-        }
-
-        public bool Equals(Matrix4x4 o)
-        {
-            for (int i = 0; i < 16; i++) if (!this[i].Equals(o[i])) return false;
-            return true;
-        }
-
-        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
-        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
-        public override bool Equals(object obj) => obj is Matrix4x4 m && Equals(m);
-        public override int GetHashCode() => HashCode.Combine(GetColumn(0), GetColumn(1), GetColumn(2), GetColumn(3));
-        public override string ToString()
-        {
-            var c = CultureInfo.InvariantCulture;
-            var sb = new System.Text.StringBuilder();
-            for (int i = 0; i < 4; i++)
-                sb.Append(this[i, 0].ToString("F5", c)).Append('\t').Append(this[i, 1].ToString("F5", c)).Append('\t')
-                  .Append(this[i, 2].ToString("F5", c)).Append('\t').Append(this[i, 3].ToString("F5", c)).Append('\n');
-            return sb.ToString();
-        }
     }
 
-    public struct Rect : IEquatable<Rect>
+    public struct Rect
     {
         public float x, y, width, height;
 
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public Rect(Vector2 position, Vector2 size) { x = position.x; y = position.y; width = size.x; height = size.y; }
 
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
+        public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
 
-        public Vector2 position { get => new Vector2(x, y); set { x = value.x; y = value.y; } }
-        public Vector2 size { get => new Vector2(width, height); set { width = value.x; height = value.y; } }
-        public Vector2 center { get => new Vector2(x + width / 2f, y + height / 2f); set { x = value.x - width / 2f; y = value.y - height / 2f; } }
-        public Vector2 min => new Vector2(xMin, yMin);
-        public Vector2 max => new Vector2(xMax, yMax);
-
-        public float xMin { get => Mathf.Min(x, x + width); set { float oldMax = xMax; x = value; width = oldMax - x; } }
-        public float yMin { get => Mathf.Min(y, y + height); set { float oldMax = yMax; y = value; height = oldMax - y; } }
-        public float xMax { get => Mathf.Max(x, x + width); set => width = value - x; }
-        public float yMax { get => Mathf.Max(y, y + height); set => height = value - y; }
+        public float xMin => Mathf.Min(x, x + width);
+        public float yMin => Mathf.Min(y, y + height);
+        public float xMax => Mathf.Max(x, x + width);
+        public float yMax => Mathf.Max(y, y + height);
 
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-        public bool Contains(Vector3 p) => Contains((Vector2)p);
-        public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
-
-        public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
-        public static bool operator !=(Rect a, Rect b) => !(a == b);
-        public bool Equals(Rect o) => this == o;
-        public override bool Equals(object obj) => obj is Rect r && this == r;
-        public override int GetHashCode() => HashCode.Combine(x, y, width, height);
-        public override string ToString()
-        {
-            var c = CultureInfo.InvariantCulture;
-            return "(x:" + x.ToString("F2", c) + ", y:" + y.ToString("F2", c) + ", width:" + width.ToString("F2", c) + ", height:" + height.ToString("F2", c) + ")";
-        }
     }
 
-    public struct Bounds : IEquatable<Bounds>
+    public struct Bounds
     {
         private Vector3 _center, _extents;
 
         public Bounds(Vector3 center, Vector3 size) { _center = center; _extents = size * 0.5f; }
 
-        public Vector3 center { get => _center; set => _center = value; }
-        public Vector3 extents { get => _extents; set => _extents = value; }
-        public Vector3 size { get => _extents * 2f; set => _extents = value * 0.5f; }
-        public Vector3 min { get => _center - _extents; set => SetMinMax(value, max); }
-        public Vector3 max { get => _center + _extents; set => SetMinMax(min, value); }
+        public Vector3 center => _center;
+        public Vector3 extents => _extents;
+        public Vector3 size => _extents * 2f;
+        public Vector3 min => _center - _extents;
+        public Vector3 max => _center + _extents;
 
         public void SetMinMax(Vector3 min, Vector3 max) { _extents = (max - min) * 0.5f; _center = min + _extents; }
         public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
-        public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-        public void Expand(float amount) { _extents += new Vector3(amount, amount, amount) * 0.5f; }
-        public void Expand(Vector3 amount) { _extents += amount * 0.5f; }
 
         public bool Contains(Vector3 p)
         {
             Vector3 lo = min, hi = max;
             return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
-        }
-
-        public bool Intersects(Bounds b)
-        {
-            Vector3 lo = min, hi = max, blo = b.min, bhi = b.max;
-            return lo.x <= bhi.x && hi.x >= blo.x && lo.y <= bhi.y && hi.y >= blo.y && lo.z <= bhi.z && hi.z >= blo.z;
         }
 
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
@@ -952,15 +557,6 @@ namespace UnityEngine
             distance = Mathf.Max(0f, tMin);
             return true;
         }
-
-        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
-
-        public static bool operator ==(Bounds a, Bounds b) => a._center == b._center && a._extents == b._extents;
-        public static bool operator !=(Bounds a, Bounds b) => !(a == b);
-        public bool Equals(Bounds o) => _center.Equals(o._center) && _extents.Equals(o._extents);
-        public override bool Equals(object obj) => obj is Bounds b && Equals(b);
-        public override int GetHashCode() => HashCode.Combine(_center, _extents);
-        public override string ToString() => "Center: " + _center + ", Extents: " + _extents;
     }
 
     public struct Ray
@@ -969,9 +565,8 @@ namespace UnityEngine
 
         public Ray(Vector3 origin, Vector3 direction) { _origin = origin; _direction = direction.normalized; }
 
-        public Vector3 origin { get => _origin; set => _origin = value; }
-        public Vector3 direction { get => _direction; set => _direction = value.normalized; }
+        public Vector3 origin => _origin;
+        public Vector3 direction => _direction;
         public Vector3 GetPoint(float distance) => _origin + _direction * distance;
-        public override string ToString() => "Origin: " + _origin + ", Dir: " + _direction;
     }
 }

@@ -9,22 +9,11 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+        None = 0, DontUnloadUnusedAsset = 32
     }
 
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
-    public enum FindObjectsInactive { Exclude = 0, Include = 1 }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public Type m_Type0, m_Type1, m_Type2;
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) { m_Type2 = requiredComponent3; }
-    }
+    public enum PrimitiveType { Sphere = 0, Cylinder = 2, Cube = 3 }
+    public enum FindObjectsSortMode { None = 0 }
 
     public class Object : Il2CppSystem.Object
     {
@@ -49,7 +38,6 @@ namespace UnityEngine
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => _id;
 
         // --- Unity null: a destroyed object equals null ---
         private static bool Dead(Object o) => ReferenceEquals(o, null) || o._destroyed;
@@ -58,7 +46,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !Dead(o);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && Dead(this);
         public override int GetHashCode() => _id;
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         // --- destroying ---
         public static void Destroy(Object obj) => Destroy(obj, 0f);
@@ -142,56 +129,20 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object => Find<T>(includeInactive, true).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => Find<T>(false, false);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Find<T>(includeInactive, false);
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Find<T>(false, false);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
-            Find<T>(findObjectsInactive == FindObjectsInactive.Include, false);
 
         // --- instantiating ---
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            (T)Clone(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Clone(original, parent, false, position, rotation);
+            (T)Clone(original, position, rotation);
 
-        private static Object Clone(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
+        private static Object Clone(Object original, Vector3 position, Quaternion rotation)
         {
             if (Dead(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
-            if (srcGo == null)
-            {
-                Object copy = original.CloneShallow();
-                copy.name = original.name + "(Clone)";
-                copy.AfterClone(new Dictionary<Object, Object>());
-                return copy;
-            }
-
+            GameObject srcGo = original as GameObject ?? ((Component)original).gameObject;
             var map = new Dictionary<Object, Object>();
             GameObject go = GameObject.CloneTree(srcGo, map);
             go.name = srcGo.name + "(Clone)";
-            Transform t = go.transform;
-            if (position.HasValue)
-            {
-                if (parent != null) t.SetParent(parent, false);
-                t.SetPositionAndRotation(position.Value, rotation.Value);
-            }
-            else if (parent != null)
-            {
-                if (worldPositionStays)
-                {
-                    // Keep the original's world placement under the new parent.
-                    Vector3 p = srcGo.transform.position; Quaternion r = srcGo.transform.rotation; Vector3 s = srcGo.transform.lossyScale;
-                    t.SetParent(parent, false);
-                    t.SetPositionAndRotation(p, r);
-                    t.SetLossyScale(s);
-                }
-                else t.SetParent(parent, false);
-            }
+            go.transform.SetPositionAndRotation(position, rotation);
             foreach (Object clone in map.Values) clone.AfterClone(map);
             return original is GameObject ? go : map[original];
         }
@@ -214,7 +165,7 @@ namespace UnityEngine
                 object v = f.GetValue(this);
                 if (v == null) continue;
                 if (v is Object o) { if (map.TryGetValue(o, out Object c)) f.SetValue(this, c); }
-                else if (v is Events.UnityEventBase) f.SetValue(this, Activator.CreateInstance(v.GetType()));
+                else if (v is Events.UnityEvent) f.SetValue(this, Activator.CreateInstance(v.GetType()));
                 else if (v is Array arr && typeof(Object).IsAssignableFrom(arr.GetType().GetElementType()))
                 {
                     Array copy = (Array)arr.Clone();
@@ -260,13 +211,7 @@ namespace UnityEngine
             Attach(new Transform());
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
-
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
 
         public string tag { get => _tag; set => _tag = string.IsNullOrEmpty(value) ? "Untagged" : value; }
@@ -298,9 +243,6 @@ namespace UnityEngine
         {
             if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract)
                 throw new ArgumentException("AddComponent asking for invalid type " + type.Name);
-            foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type need in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (need != null && GetComponent(need) == null) AddComponent(need);
             if (typeof(Transform).IsAssignableFrom(type))
             {
                 // A RectTransform takes the place of the plain Transform.
@@ -319,25 +261,10 @@ namespace UnityEngine
             return c;
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in Components) if (type.IsInstanceOfType(c) && c) return c;
-            return null;
-        }
-
         public T GetComponent<T>()
         {
             foreach (Component c in Components) if (c is T t && c) return t;
             return default;
-        }
-
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            foreach (Component c in Components) if (c is T t && c) list.Add(t);
-            return list.ToArray();
         }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -394,17 +321,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (Object o in AllLive) if (o is GameObject go && go._tag == tag && go.activeInHierarchy) return go;
-            return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag) =>
-            AllLive.OfType<GameObject>().Where(go => go._tag == tag && go.activeInHierarchy).ToArray();
-
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
@@ -414,9 +330,7 @@ namespace UnityEngine
             {
                 case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
                 case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
-                default: go.AddComponent<MeshCollider>().sharedMesh = go.GetComponent<MeshFilter>().sharedMesh; break;
             }
             return go;
         }
@@ -462,19 +376,13 @@ namespace UnityEngine
         public Transform transform => Owner?.transform;
 
         public override string name { get => Owner != null ? Owner.name : base.name; set { if (Owner != null) Owner.name = value; else base.name = value; } }
-        public string tag { get => Owner.tag; set => Owner.tag = value; }
-        public bool CompareTag(string tag) => Owner.CompareTag(tag);
 
-        public Component GetComponent(Type type) => Owner.GetComponent(type);
         public T GetComponent<T>() => Owner.GetComponent<T>();
-        public bool TryGetComponent<T>(out T component) => Owner.TryGetComponent(out component);
-        public T[] GetComponents<T>() => Owner.GetComponents<T>();
         public T GetComponentInChildren<T>() => Owner.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => Owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => Owner.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => Owner.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => Owner.GetComponentInParent<T>(includeInactive);
 
         // Runs once the component sits on its GameObject (AddComponent and Instantiate).
         internal virtual void HostAttached() { }

@@ -1,10 +1,9 @@
 // Stand-in for the host engine (UnityEngine physics): colliders as world-aligned boxes over a ground plane at y = 0, raycasts and overlaps.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
 
     public struct RaycastHit
     {
@@ -13,7 +12,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; set; }
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public class Collider : Component
@@ -39,8 +37,6 @@ namespace UnityEngine
                 return b;
             }
         }
-
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
     }
 
     public class BoxCollider : Collider
@@ -76,23 +72,9 @@ namespace UnityEngine
         }
     }
 
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
-        internal override Bounds LocalBox => sharedMesh != null ? sharedMesh.bounds : base.LocalBox;
-    }
-
-    public enum RigidbodyConstraints { None = 0, FreezeAll = 126 }
-
     public class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
-        public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
     }
 
     public static class Physics
@@ -166,9 +148,6 @@ namespace UnityEngine
             return best;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             List<RaycastHit> hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
@@ -176,40 +155,14 @@ namespace UnityEngine
             return hits.Count > 0;
         }
 
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Linecast(start, end, out _, layerMask, queryTriggerInteraction);
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var found = new List<Collider>();
             foreach (Collider c in Colliders())
                 if (Counts(c, layerMask, queryTriggerInteraction) && c.bounds.SqrDistance(position) <= radius * radius) found.Add(c);
-            return found.ToArray();
-        }
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var box = new Bounds(center, Vector3.zero);
-            for (int i = 0; i < 8; i++)
-                box.Encapsulate(center + orientation * new Vector3((i & 1) != 0 ? halfExtents.x : -halfExtents.x, (i & 2) != 0 ? halfExtents.y : -halfExtents.y, (i & 4) != 0 ? halfExtents.z : -halfExtents.z));
-            var found = new List<Collider>();
-            foreach (Collider c in Colliders())
-                if (Counts(c, layerMask, queryTriggerInteraction) && c.bounds.Intersects(box)) found.Add(c);
             return found.ToArray();
         }
     }

@@ -6,7 +6,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 }
 
 namespace UnityEngine
@@ -78,7 +78,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -88,7 +87,6 @@ namespace UnityEngine
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public Il2CppReferenceArray<Material> sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = value != null ? (Material[])((Material[])value).Clone() : new Material[0]; }
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = new[] { value }; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
 
         protected virtual Mesh DrawnMesh => GetComponent<MeshFilter>()?.sharedMesh;
 
@@ -139,12 +137,10 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; foreach (var kv in source._colors) _colors[kv.Key] = kv.Value; foreach (var kv in source._floats) _floats[kv.Key] = kv.Value; }
 
         public void SetColor(string name, Color value) => _colors[name] = value;
         public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : Color.white;
         public void SetFloat(string name, float value) => _floats[name] = value;
-        public float GetFloat(string name) => _floats.TryGetValue(name, out float f) ? f : 0f;
     }
 
     // The primitive meshes and the default material CreatePrimitive hands out.
@@ -158,12 +154,11 @@ namespace UnityEngine
             get { if (_default == null) { _default = new Material(Shader.Find("Standard")) { name = "Default-Material" }; Object.DontDestroyOnLoad(_default); } return _default; }
         }
 
-        // A unit box for every type (a plane is flat and ten wide), which is what bounds and colliders read.
+        // A unit box for every type (a cylinder is two high), which is what bounds and colliders read.
         internal static Mesh Get(PrimitiveType type)
         {
             if (Meshes.TryGetValue(type, out Mesh m) && m != null) return m;
-            Vector3 e = type == PrimitiveType.Plane ? new Vector3(5f, 0f, 5f) : type == PrimitiveType.Quad ? new Vector3(0.5f, 0.5f, 0f)
-                : type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder ? new Vector3(0.5f, 1f, 0.5f) : new Vector3(0.5f, 0.5f, 0.5f);
+            Vector3 e = type == PrimitiveType.Cylinder ? new Vector3(0.5f, 1f, 0.5f) : new Vector3(0.5f, 0.5f, 0.5f);
             var v = new Vector3[8];
             for (int i = 0; i < 8; i++) v[i] = new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z);
             m = new Mesh { name = type.ToString(), vertices = v };
@@ -191,7 +186,6 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Il2CppStructArray<Color32> colors) => _pixels = (Color32[])((Color32[])colors).Clone();
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public void Apply() { }
 
         // Reads the active render texture, which holds nothing here: the pixels come back black.

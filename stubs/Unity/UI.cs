@@ -3,10 +3,9 @@ using UnityEngine.Events;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public class Font : Object { }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter }
+    public enum FontStyle { Normal, Bold }
+    public enum HorizontalWrapMode { Wrap }
 }
 
 namespace UnityEngine.UI
@@ -14,14 +13,12 @@ namespace UnityEngine.UI
     public class Graphic : MonoBehaviour
     {
         public Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => GetComponent<RectTransform>();
     }
 
     public class Text : Graphic
     {
         public string text { get; set; } = "";
-        public Font font { get; set; }
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
@@ -31,7 +28,6 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public Sprite sprite { get; set; }
     }
 
     public class Button : Behaviour
@@ -39,10 +35,6 @@ namespace UnityEngine.UI
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
         public Graphic targetGraphic { get; set; }
-        public bool interactable { get; set; } = true;
-
-        // What a click on the button does: its listeners run when it can be clicked.
-        public void Press() { if (interactable && isActiveAndEnabled) onClick.Invoke(); }
     }
 
     public class ScrollRect : Behaviour
@@ -69,7 +61,7 @@ namespace UnityEngine.UI
 
     public class ContentSizeFitter : Behaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { Unconstrained, PreferredSize }
         public FitMode verticalFit { get; set; }
     }
 }

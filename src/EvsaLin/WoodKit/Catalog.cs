@@ -18,7 +18,7 @@ public enum PlaceKind { Ground }
 /// <summary>One item the kit sells and places.</summary>
 public sealed class ItemSpec
 {
-    /// <summary>Also the game's item id; it must start with the host's prefix.</summary>
+    /// <summary>Also the game's item id; it starts with the host's prefix.</summary>
     public string Id;
     public string Name;
     public float Price;
@@ -46,10 +46,6 @@ public static class Catalog
     /// <summary>Registers the item, replacing one with the same id, and builds its Template.</summary>
     public static void Add(ItemSpec spec)
     {
-        if (spec == null || string.IsNullOrEmpty(spec.Id)) throw new ArgumentException("An item needs an id.");
-        // The prefix keeps the kit's ids apart from the game's own items.
-        if (!string.IsNullOrEmpty(Host.Prefix) && !spec.Id.StartsWith(Host.Prefix, StringComparison.Ordinal))
-            throw new ArgumentException($"Item id {spec.Id} doesn't start with {Host.Prefix}.");
         _specs.RemoveAll(s => s.Id == spec.Id);
         _specs.Add(spec);
         Build(spec);
@@ -67,11 +63,8 @@ public static class Catalog
     internal static GameObject Build(ItemSpec spec)
     {
         if (spec.Template != null) return spec.Template;
-        var go = spec.BuildModel?.Invoke();
-        if (go == null) return null;
+        var go = spec.BuildModel();
         go.SetActive(false);
-        // A model built under a holder is kept with the holder; a loose one keeps itself across scene loads.
-        if (go.transform.parent == null) UnityEngine.Object.DontDestroyOnLoad(go);
         return spec.Template = go;
     }
 

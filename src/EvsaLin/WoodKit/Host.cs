@@ -31,7 +31,6 @@ public static class Host
 
     internal static string Id { get; private set; }
     internal static string Name { get; private set; }
-    internal static string Prefix { get; private set; }
     internal static MelonLogger.Instance Log { get; private set; }
 
     private static LoadManager _load;
@@ -47,7 +46,6 @@ public static class Host
         Log = mod?.LoggerInstance;
         Id = id;
         Name = name;
-        Prefix = prefix;
         Ok = false;
         WhereToBuyNote = null;
         Catalog.Clear();

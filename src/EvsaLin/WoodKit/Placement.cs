@@ -6,7 +6,6 @@
  * all down when the game is left. Entries whose id is no longer in the catalog are kept as they
  * are and written back, so nothing is lost while an item is missing.
  */
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
@@ -44,9 +43,7 @@ public static class Placement
     public static Placed PlaceFree(ItemSpec spec, Vector3 position, Quaternion rotation)
     {
         if (spec == null) return null;
-        var template = Catalog.Build(spec);
-        if (template == null) return null;
-        var go = UnityEngine.Object.Instantiate(template, position, rotation);
+        var go = UnityEngine.Object.Instantiate(Catalog.Build(spec), position, rotation);
         go.name = spec.Id;
         go.SetActive(true);
         var p = new Placed { Spec = spec, Go = go };

@@ -30,17 +30,16 @@ internal static class FortifyApi
     internal static bool InGame { get; private set; }
     internal static KeyCode UseKey => KeyCode.E;
 
-    private static string _id, _name, _icon, _save;
+    private static string _id, _icon, _save;
     /// <summary>The load manager whose events are hooked, so a second Init doesn't hook them again.</summary>
     private static LoadManager _hooked;
     private static Dictionary<string, string> _data = new Dictionary<string, string>();
     private static readonly HashSet<string> _menus = new HashSet<string>();
 
-    /// <summary>The fourth argument is taken and not used.</summary>
+    /// <summary>The name and the fourth argument are taken and not used.</summary>
     internal static void Init(MelonMod mod, string id, string name, string[] extras)
     {
         _id = id;
-        _name = name;
         var load = LoadManager.Instance;
         if (_hooked == load) return;
         var save = SaveManager.Instance;
