@@ -23,9 +23,14 @@ namespace Stubs
     {
         public static string CurrentScene { get; private set; } = "";
 
-        // A fresh game: everything is wiped, and new persistent managers (with no listeners) are made.
+        // What MakeMenuAvatar made: the menu scene's objects, gone when a game scene loads.
+        private static readonly System.Collections.Generic.List<GameObject> MenuObjects = new System.Collections.Generic.List<GameObject>();
+
+        // A fresh process: everything is wiped; the persistent managers come with the first scene.
         public static void Reset()
         {
+            MelonEvents.OnSceneWasLoaded.Clear();
+            MenuObjects.Clear();
             PhoneApp.Created.Clear();
             // A new process: no patches from the mod's Harmony instance are left.
             new HarmonyLib.Harmony("MiviLio.host").UnpatchAll("MiviLio.host");
@@ -38,7 +43,6 @@ namespace Stubs
             PoliceOfficer.BodySearches.Clear();
             ClearRegistries();
             CurrentScene = "";
-            Persistent();
         }
 
         private static void ClearRegistries()
@@ -64,7 +68,6 @@ namespace Stubs
 
         public static Player MakePlayer(Vector3 pos, float bank, float cash)
         {
-            Persistent();
             var go = new GameObject("Player");
             go.transform.position = pos;
             var player = go.AddComponent<Player>();
@@ -164,6 +167,7 @@ namespace Stubs
             var root = new GameObject("MenuAvatar");
             root.transform.position = pos;
             Body(root.transform);
+            MenuObjects.Add(root);
             if (Camera.main == null)
             {
                 var cam = new GameObject("MenuCamera");
@@ -171,6 +175,7 @@ namespace Stubs
                 cam.AddComponent<Camera>();
                 cam.transform.position = pos + new Vector3(0f, 1.6f, 3f);
                 cam.transform.LookAt(pos + Vector3.up);
+                MenuObjects.Add(cam);
             }
             return root;
         }
@@ -211,11 +216,16 @@ namespace Stubs
         public static void Scene(MelonMod mod, string name)
         {
             CurrentScene = name;
+            Persistent();
             mod.OnSceneWasLoaded(-1, name);
+            MelonEvents.OnSceneWasLoaded.Invoke(-1, name);
         }
 
+        // Like the game's scene change: the menu scene's objects go before the game scene loads.
         public static void LoadGame(MelonMod mod, string saveName)
         {
+            foreach (var go in MenuObjects) Object.DestroyImmediate(go);
+            MenuObjects.Clear();
             Persistent();
             var lm = LoadManager.Instance;
             lm.ActiveSaveName = saveName;

@@ -24,6 +24,7 @@ public class PetsTests
     {
         var mod = Start("adopt");
         HostWorld.ExitToMenu(mod);
+        HostWorld.MakeMenuAvatar(Vector3.zero);
         Assert.Equal("Load a save first.", Pets.Adopt(Pets.Breeds[1]));
 
         HostWorld.AddHardwareStores();
@@ -43,7 +44,7 @@ public class PetsTests
         Assert.Equal(0f, MoneyManager.Instance.onlineBalance);
         Assert.Equal(500f, MoneyManager.Instance.cashBalance);
         var rex = Assert.Single(Pets.All);
-        // Within 30 m of home the pet stands 2 m in front of the player, with its station there.
+        // Within 30 m of home the pet stands 2 m in front of the player (not the menu's camera), with its station there.
         Assert.True(Vector3.Distance(new Vector3(0f, 0f, 2f), new Vector3(rex.Data.X, rex.Data.Y, rex.Data.Z)) < 0.01f);
         var station = GameObject.Find("PetStation_Rex").transform;
         Assert.Equal(new[] { "Food", "Water", "Bed", "Toy" }, new[] { "Food", "Water", "Bed", "Toy" }.Where(n => station.Find(n) != null));

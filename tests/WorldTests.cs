@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.Persistence;
@@ -22,31 +21,26 @@ namespace Tests;
 /// <summary>The start, the police dogs, silent notifications, people kept drawn and the menu dog.</summary>
 public class WorldTests
 {
-    // Job 1: the start sets up the preferences and logs the loaded line; a failed setup leaves the frames idle.
+    // Job 1: the start, before any scene, sets up the preferences and logs the loaded line; the game's managers come later, and its load and save are seen.
     [Fact]
-    public void StartLogsLoadedAndAFailedSetupStaysIdle()
+    public void StartBeforeAnySceneLogsLoadedAndSeesTheLoadAndTheSave()
     {
-        Start("start");
+        HostWorld.Reset();
+        MelonEnvironment.UserDataDirectory = Path.Combine(Path.GetTempPath(), "MiviLioTests", Guid.NewGuid().ToString("N"));
+        var mod = new PetsCore();
+        MelonMod.Register(mod);
+        mod.OnInitializeMelon();
+        Assert.Null(LoadManager.Instance);
         Assert.Contains("[Msg] Natasha's Pets loaded. Open Natasha's Pets on your phone to adopt a dog or a cat.", MelonLogger.Lines);
         var prefs = MelonPreferences.GetCategory("MiviLio");
         Assert.True(prefs.GetEntry<bool>("SilentNotifications").Value && prefs.GetEntry<bool>("KeepPeopleDrawn").Value && prefs.GetEntry<bool>("PoliceDogs").Value);
         Assert.Equal(0.3f, prefs.GetEntry<float>("PoliceDogShare").Value);
 
-        // A fresh process whose game has no save manager: the setup throws.
-        HostWorld.Reset();
-        typeof(PetsCore).GetField("_ok", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-        UnityEngine.Object.DestroyImmediate(SaveManager.Instance);
-        var mod = new PetsCore();
-        MelonMod.Register(mod);
-        mod.OnInitializeMelon();
-        Assert.Contains(MelonLogger.Lines, l => l.StartsWith("[Error] Natasha's Pets couldn't start: "));
-        Assert.DoesNotContain(MelonLogger.Lines, l => l.Contains("loaded."));
         World(500f);
-        HostWorld.AddOfficer("officer_1", "Oscar", new Vector3(5f, 0f, 0f), true);
         HostWorld.LoadGame(mod, "start");
-        HostWorld.Frames(mod, 100);
-        Assert.Null(GameObject.Find("MiviLio_K9"));
-        Assert.Empty(NotificationsManager.Shown);
+        Assert.True(MiviLio.ElleFen.FortifyApi.InGame);
+        HostWorld.SaveGame();
+        Assert.True(File.Exists(Path.Combine(MelonEnvironment.UserDataDirectory, "MiviLio", "Saves", "start.json")));
     }
 
     // Job 9: a police dog heels, smells what the player carries; a retired police dog growls and earns a tip.

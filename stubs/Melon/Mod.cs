@@ -1,4 +1,4 @@
-// Stand-in for MelonLoader (mod loader): the mod base class, its logger and Harmony instance, the UserData folder.
+// Stand-in for MelonLoader (mod loader): the mod base class, its logger and Harmony instance, the scene-load event, the UserData folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,6 +28,24 @@ namespace MelonLoader
         {
             if (mod != null && !RegisteredMelons.Contains(mod)) RegisteredMelons.Add(mod);
         }
+    }
+
+    public static class MelonEvents
+    {
+        public static readonly MelonEvent<int, string> OnSceneWasLoaded = new MelonEvent<int, string>();
+    }
+
+    public delegate void LemonAction<in T1, in T2>(T1 arg1, T2 arg2);
+
+    public class MelonEvent<T1, T2>
+    {
+        private readonly List<LemonAction<T1, T2>> _actions = new List<LemonAction<T1, T2>>();
+
+        public void Subscribe(LemonAction<T1, T2> action) => _actions.Add(action);
+
+        // Host calls: the loader raises the event; a new process has no subscribers.
+        internal void Invoke(T1 arg1, T2 arg2) { foreach (var a in _actions.ToArray()) a(arg1, arg2); }
+        internal void Clear() => _actions.Clear();
     }
 }
 

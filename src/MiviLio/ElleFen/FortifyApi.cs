@@ -1,5 +1,6 @@
 /*
- * The mod's own bridge to the game: Init hooks the game's load, save and exit-to-menu events once
+ * The mod's own bridge to the game: Init hooks the game's load, save and exit-to-menu events, at
+ * once and after each scene load (the managers come with the game's scenes), each manager once,
  * and raises AfterLoad, BeforeSave and Unloaded from them. GetData and SetData keep a store of
  * strings for the loaded save, read from UserData/<id>/Saves/<save>.json before AfterLoad and
  * written there after BeforeSave, as {"Data":{"<key>":"<value>"}}. The Ui* members are the IMGUI
@@ -31,8 +32,9 @@ internal static class FortifyApi
     internal static KeyCode UseKey => KeyCode.E;
 
     private static string _id, _icon, _save;
-    /// <summary>The load manager whose events are hooked, so a second Init doesn't hook them again.</summary>
+    /// <summary>The managers whose events are hooked, so each is hooked once.</summary>
     private static LoadManager _hooked;
+    private static SaveManager _hookedSave;
     private static Dictionary<string, string> _data = new Dictionary<string, string>();
     private static readonly HashSet<string> _menus = new HashSet<string>();
 
@@ -40,13 +42,26 @@ internal static class FortifyApi
     internal static void Init(MelonMod mod, string id, string name, string[] extras)
     {
         _id = id;
+        MelonEvents.OnSceneWasLoaded.Subscribe((index, scene) => Hook());
+        Hook();
+    }
+
+    /// <summary>Hooks the game's managers that exist, again whenever they are new ones.</summary>
+    private static void Hook()
+    {
         var load = LoadManager.Instance;
-        if (_hooked == load) return;
+        if (load != null && load != _hooked)
+        {
+            load.onLoadComplete.AddListener((UnityEngine.Events.UnityAction)Load);
+            load.onPreSceneChange.AddListener((UnityEngine.Events.UnityAction)Exit);
+            _hooked = load;
+        }
         var save = SaveManager.Instance;
-        load.onLoadComplete.AddListener((UnityEngine.Events.UnityAction)Load);
-        load.onPreSceneChange.AddListener((UnityEngine.Events.UnityAction)Exit);
-        save.onSaveStart.AddListener((UnityEngine.Events.UnityAction)Save);
-        _hooked = load;
+        if (save != null && save != _hookedSave)
+        {
+            save.onSaveStart.AddListener((UnityEngine.Events.UnityAction)Save);
+            _hookedSave = save;
+        }
     }
 
     internal static void SetNotifyIcon(string icon) => _icon = icon;
