@@ -43,6 +43,8 @@ public class SuppliesTests
         Hold("nps_bowls");
         var spot = new Vector3(1f, 0f, 2.5f);
         Aim(spot);
+        HostWorld.Frame(mod);
+        Assert.Equal("[Left Click] Place Food and Water Bowls", ShownHint());
         Click(mod, 0);
         var placed = Assert.Single(Placement.All);
         Assert.True(Vector3.Distance(spot, placed.Go.transform.position) < 0.01f);
@@ -65,6 +67,8 @@ public class SuppliesTests
         Assert.Contains("food=nps_bowls/Food", pet.DevState());
 
         Aim(spot);
+        HostWorld.Frame(mod);
+        Assert.Equal("Food and Water Bowls    [Hold Right Click] Pick up", ShownHint());
         Input.PressMouse(1);
         HostWorld.Frames(mod, 30);
         Input.ReleaseMouse(1);
@@ -101,7 +105,7 @@ public class SuppliesTests
         NextBed(mod, 0);
         Aim(near.Go.transform.position);
         HostWorld.Frame(mod);
-        Assert.Equal("Dog Bed: Rex's bed    [Hold Right Click] Pick up", Host.Hint);
+        Assert.Equal("Dog Bed: Rex's bed    [Hold Right Click] Pick up", ShownHint());
     }
 
     [Fact]
@@ -112,13 +116,13 @@ public class SuppliesTests
         var bed = Placement.PlaceFree(Catalog.Get("nps_catbed"), new Vector3(2f, 0f, 2f), Quaternion.identity);
         Aim(ball.Go.transform.position);
         HostWorld.Frame(mod);
-        Assert.Equal("Tennis Ball    [Hold Right Click] Pick up", Host.Hint);
+        Assert.Equal("Tennis Ball    [Hold Right Click] Pick up", ShownHint());
         Aim(bed.Go.transform.position);
         HostWorld.Frame(mod);
-        Assert.StartsWith("Cat Bed: give it to a pet", Host.Hint);
+        Assert.StartsWith("Cat Bed: give it to a pet", ShownHint());
         Aim(new Vector3(-2f, 0f, 2f));
         HostWorld.Frame(mod);
-        Assert.Null(Host.Hint);
+        Assert.Equal("", ShownHint());
     }
 
     [Fact]
@@ -209,6 +213,9 @@ public class SuppliesTests
         player.rotation = Quaternion.LookRotation(flat);
         Camera.main.transform.LookAt(at);
     }
+
+    /// <summary>The hint on the screen: the kit's own text.</summary>
+    private static string ShownHint() => GameObject.Find("WoodKit Hint").GetComponentInChildren<Text>().text;
 
     internal static void Hold(string id)
     {

@@ -1,4 +1,4 @@
-// Stand-in for the host engine (UnityEngine.UI): uGUI components that hold their values; nothing is drawn.
+// Stand-in for the host engine (UnityEngine.UI): the Canvas and uGUI components that hold their values; nothing is drawn.
 using UnityEngine.Events;
 
 namespace UnityEngine
@@ -6,6 +6,12 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter }
     public enum FontStyle { Normal, Bold }
     public enum HorizontalWrapMode { Wrap }
+    public enum RenderMode { ScreenSpaceOverlay }
+
+    public class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; }
+    }
 }
 
 namespace UnityEngine.UI

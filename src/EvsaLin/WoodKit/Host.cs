@@ -6,8 +6,9 @@
  * the game's save (SaveManager.onSaveStart) writes them. The load and scene-change events are
  * hooked too, so leaving and loading within one frame is still seen. In a game it stocks both
  * hardware stores with every catalog item, shows WhereToBuyNote once as a phone notification and
- * runs the player's placing and picking up (Kit). Hint is the prompt for the item looked at; the
- * host's own GUI draws it.
+ * runs the player's placing and picking up (Kit). Hint is the prompt for the item looked at or
+ * held; Update shows it on the kit's own screen text at the bottom centre, empty with no hint or
+ * no game.
  */
 using System;
 using System.Collections.Generic;
@@ -15,8 +16,10 @@ using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Shop;
 using MelonLoader;
+using S1API.UI;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.UI;
 
 namespace EvsaLin.WoodKit;
 
@@ -40,6 +43,7 @@ public static class Host
     private static bool _noted;
     private static readonly HashSet<ShopInterface> _stocked = new();
     private static float _stockAt, _warnedAt = -100f;
+    private static Text _hintText;
 
     public static void Init(MelonMod mod, string id, string name, string prefix)
     {
@@ -63,17 +67,34 @@ public static class Host
         {
             Hook();
             Sync();
-            if (Placement.SaveName == null) return;
+            if (Placement.SaveName == null) { Show(null); return; }
             Placement.Prune();
             Stock();
             Note();
             Kit.Frame();
+            Show(Hint);
         }
         catch (Exception ex)
         {
             // At most one report every 30 seconds, so a broken frame doesn't flood the log.
             if (Time.unscaledTime - _warnedAt > 30f) { _warnedAt = Time.unscaledTime; Log?.Warning(Name + ": " + ex); }
         }
+    }
+
+    /// <summary>Puts the hint on the kit's own text, bottom centre, on an overlay canvas made again if it is gone.</summary>
+    private static void Show(string hint)
+    {
+        if (_hintText == null)
+        {
+            var canvas = new GameObject("WoodKit Hint").AddComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            _hintText = UIFactory.Text("Hint", "", canvas.transform, 20, TextAnchor.MiddleCenter);
+            var rt = _hintText.rectTransform;
+            rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0f);
+            rt.sizeDelta = new Vector2(800f, 40f);
+            rt.anchoredPosition = new Vector2(0f, 120f);
+        }
+        _hintText.text = hint ?? "";
     }
 
     /// <summary>Hooks the game's managers, again whenever they are new ones.</summary>
