@@ -9,6 +9,7 @@ using MelonLoader.Utils;
 using MiviLio;
 using Stubs;
 using UnityEngine;
+using UnityEngine.AI;
 using UnityEngine.UI;
 using Xunit;
 using static Tests.SuppliesTests;
@@ -128,7 +129,8 @@ public class PetsTests
         Time.Step();
     }
 
-    // Job 6: Routine walks to a station piece and does that there; Follow me keeps up; far away nothing runs.
+    // Job 6: Routine walks to a station piece and does that there; Follow me keeps up, hidden in a vehicle;
+    // back to Routine she walks at her own pace and shows again; far away nothing runs; a wall off the mesh ends a walk.
     [Fact]
     public void APetsDayRoutineFollowAndRest()
     {
@@ -150,13 +152,32 @@ public class PetsTests
             HostWorld.Frame(mod);
         }
         Assert.True(Until(mod, () => Vector3.Distance(buddy.Root.position, Player.Local.transform.position) < 4f, 10f), buddy.DevState());
+        Player.Local.IsInVehicle = true;
+        HostWorld.Frame(mod);
+        Assert.False(buddy.Root.gameObject.activeSelf);
 
         Pets.SetMode(buddy, Pets.Routine);
+        Player.Local.IsInVehicle = false;
+        HostWorld.Frame(mod);
+        Assert.True(buddy.Root.gameObject.activeSelf);
+        Assert.Equal(1.6f, buddy.Root.GetComponent<NavMeshAgent>().speed);
+        var back = Player.Local.transform.position;
         Player.Local.transform.position = buddy.Root.position + new Vector3(0f, 0f, 100f);
         // Its agent may finish the step it was on, but no new activity starts.
         string Act() => buddy.DevState().Split(' ')[1];
         var act = Act();
         for (int i = 0; i < 300; i++) { HostWorld.Frame(mod, 0.1f); Assert.Equal(act, Act()); }
+
+        // On a platform off the mesh, sent to her bed behind a wall: she gives up the walk and sleeps there.
+        Player.Local.transform.position = back;
+        var bed = GameObject.Find("PetStation_Buddy").transform.Find("Bed").position;
+        Box(bed + new Vector3(5f, 0.5f, 0f), new Vector3(4f, 1f, 4f));
+        Box(bed + new Vector3(4f, 2f, 0f), new Vector3(0.2f, 2f, 4f));
+        buddy.DevLift(0f);
+        buddy.Root.position = bed + new Vector3(6f, 1.005f, 0f);
+        buddy.DevSleep();
+        Assert.True(Until(mod, () => Act() == "act=Sleep", 10f), buddy.DevState());
+        Assert.True(buddy.Root.position.x > bed.x + 4f, buddy.DevState());
     }
 
     // Job 7: two pets are saved with the game, come back on load, and go when leaving to the menu.
@@ -202,6 +223,13 @@ public class PetsTests
         var seen = GUI.Labels.Select(l => l.text).ToList();
         Time.Step();
         return seen;
+    }
+
+    private static void Box(Vector3 at, Vector3 size)
+    {
+        var box = new GameObject("Box");
+        box.transform.position = at;
+        box.AddComponent<BoxCollider>().size = size;
     }
 
     private static void OpenApp(PetsCore mod)

@@ -446,15 +446,19 @@ internal static class Pets
     {
         var b = BreedOf(breed);
         // Hands over exactly the price, so Adopt's money check passes and the payment takes it
-        // back.
+        // back. A refused adoption takes it back here.
+        int had = All.Count;
         try { S1API.Money.Money.ChangeCashBalance(b.Price, false, false); } catch { }
-        return Adopt(b);
+        var said = Adopt(b);
+        if (All.Count == had) try { S1API.Money.Money.ChangeCashBalance(-b.Price, false, false); } catch { }
+        return said;
     }
 
     public static string DevMode(int mode)
     {
+        mode = Mathf.Clamp(mode, 0, 2);
         foreach (var p in All) SetMode(p, mode);
-        return "mode " + ModeNames[Mathf.Clamp(mode, 0, 2)] + " for " + All.Count;
+        return "mode " + ModeNames[mode] + " for " + All.Count;
     }
 
     public static string DevState()

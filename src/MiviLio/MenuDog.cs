@@ -119,6 +119,7 @@ namespace MiviLio
             var pos = _av.position + cr * 0.85f + fwd * 0.25f;                      // a step out to the side, a touch toward it
             // If no ground is hit, the pet stays at the avatar's foot height.
             float gy = _av.position.y;
+            bool ground = false;
             try
             {
                 // The ray starts 1.5 above the spot and is 4 long, so it reaches 2.5 below it.
@@ -126,10 +127,10 @@ namespace MiviLio
                 {
                     if (h.collider == null || h.collider.isTrigger) continue;
                     // Skip anything belonging to the avatar or our own dog, and hits too far from the avatar's
-                    // feet; the first remaining hit is the ground.
+                    // feet; the hits come in no set order, so the highest remaining one is the ground.
                     if (h.collider.transform.IsChildOf(_av) || h.collider.transform.IsChildOf(_root.transform)) continue;
                     if (Mathf.Abs(h.point.y - _av.position.y) >= 0.6f) continue;
-                    gy = h.point.y; break;
+                    if (!ground || h.point.y > gy) { gy = h.point.y; ground = true; }
                 }
             }
             catch { }

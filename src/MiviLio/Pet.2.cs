@@ -108,8 +108,10 @@ internal sealed class Pet
 
   private void PlaceAgent(Vector3 at)
   {
-    // Searches up to 6 m for the navmesh; _onNav is only set when it finds one.
+    // Searches up to 6 m for the navmesh; _onNav is only set when it finds one, and without it she
+    // starts off the mesh, riding the surface under her.
     if (NavMesh.SamplePosition(at, out NavMeshHit hit, 6f, NavMesh.AllAreas)) { at = hit.position; _onNav = true; }
+    _offMesh = !_onNav;
     // Snapped onto the navmesh when it is near; otherwise she stays where she was put
     Root.position = at;
     try
@@ -167,6 +169,9 @@ internal sealed class Pet
     Prim(PrimitiveType.Cylinder, _bed, new Vector3(0f, 0.05f, 0f), new Vector3(bedSize, 0.05f, bedSize), bed);
     Prim(PrimitiveType.Cylinder, _bed, new Vector3(0f, 0.09f, 0f), new Vector3(bedSize * 0.8f, 0.03f, bedSize * 0.8f), cushion);
 
+    // A nudged placed toy goes back to its local origin, and the new starter toy is one that rolls.
+    if (_toy != null && _toy != _sToy && !_toyHangs) { try { _toy.localPosition = Vector3.zero; } catch { } }
+    _toyHangs = false;
     _toy = new GameObject("Toy").transform;
     _toy.SetParent(_station.transform, false);
     _toy.localPosition = new Vector3(0f, 0f, 1.1f);
@@ -297,6 +302,11 @@ internal sealed class Pet
   {
     _perched = false;
     _visiting = false; _actUntil = 0f; _act = Act.Idle; _walking = false;
+    // Back to her base speed after catching up in follow mode.
+    if (_agent != null) _agent.speed = Breed.Cat ? 1.3f : 1.6f;
+    // Hidden while you were in a vehicle in follow mode: a new mode shows her, and FollowTick hides
+    // her again if need be.
+    if (!Root.gameObject.activeSelf) Root.gameObject.SetActive(true);
     if (Data.Mode == 2) Wag(3f);
   }
 

@@ -242,13 +242,14 @@ namespace MiviLio
 
         private void PlaceAgent(Vector3 at)
         {
-            // If no navmesh lies within 6 units, she stays at the raw spot with _onNav false and
-            // is not warped.
+            // If no navmesh lies within 6 units, she stays at the raw spot with _onNav false, is
+            // not warped, and starts off the mesh, following the surfaces under her.
             if (NavMesh.SamplePosition(at, out NavMeshHit hit, 6f, NavMesh.AllAreas))
             {
                 at = hit.position;
                 _onNav = true;
             }
+            _offMesh = !_onNav;
             Root.position = at;
 
             try
@@ -319,6 +320,13 @@ namespace MiviLio
             Prim(PrimitiveType.Cylinder, _bed, new Vector3(0f, 0.05f, 0f), new Vector3(bedSize, 0.05f, bedSize), bedMat);
             Prim(PrimitiveType.Cylinder, _bed, new Vector3(0f, 0.09f, 0f), new Vector3(bedSize * 0.8f, 0.03f, bedSize * 0.8f), cushion);
 
+            // A loose placed toy she was pushing goes back to its origin, as in UseSupplies, and
+            // the new starter toy rolls.
+            if (_toy != null && _toy != _sToy && !_toyHangs)
+            {
+                try { _toy.localPosition = Vector3.zero; } catch { }
+            }
+            _toyHangs = false;
             _toy = new GameObject("Toy").transform;
             _toy.SetParent(_station.transform, false);
             _toy.localPosition = new Vector3(0f, 0f, 1.1f);
@@ -469,6 +477,11 @@ namespace MiviLio
             _actUntil = 0f;
             _act = Act.Idle;
             _walking = false;
+            // Back to her own pace, after running to catch up in follow mode.
+            if (_agent != null) _agent.speed = Breed.Cat ? 1.3f : 1.6f;
+            // Follow mode hides her while the player is in a vehicle; a new mode shows her, and
+            // FollowTick hides her again if need be.
+            if (!Root.gameObject.activeSelf) Root.gameObject.SetActive(true);
             // Switching into follow mode starts a 3 s wag.
             if (Data.Mode == 2) Wag(3f);
         }
@@ -828,8 +841,8 @@ namespace MiviLio
 
         /// <summary>
         /// Done when she isn't walking or is within 0.45 horizontally of the target. Off the mesh,
-        /// each call moves her one step by hand and returns false. On the mesh, she is done when
-        /// the path is within stopping distance plus 0.1, or after 6 s without moving 0.2 units.
+        /// each call moves her one step by hand. On the mesh, she is done when the path is within
+        /// stopping distance plus 0.1. On or off it, she is done after 6 s without moving 0.2 units.
         /// </summary>
         private bool Arrived()
         {
@@ -851,11 +864,10 @@ namespace MiviLio
                     if (!WallBetween(Root.position, goal, Root))
                         Root.position += step.normalized * Mathf.Min(speed, step.magnitude);
                 }
-                return false;
             }
-            if (!_agent.pathPending && _agent.remainingDistance <= _agent.stoppingDistance + 0.1f) return true;
+            else if (!_agent.pathPending && _agent.remainingDistance <= _agent.stoppingDistance + 0.1f) return true;
 
-            // Give up if she hasn't moved for a while.
+            // Give up if she hasn't moved for a while, as when a wall blocks her off the mesh.
             bool moved = (Root.position - _lastPos).sqrMagnitude > 0.04f;
             if (moved) { _lastPos = Root.position; _stuckSince = Time.time; }
             return Time.time - _stuckSince > 6f;

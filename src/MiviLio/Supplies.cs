@@ -480,6 +480,8 @@ internal static class Supplies
     public static string DevShot(string name, float x, float y, float z, float lx, float ly, float lz)
     {
         var go = new GameObject("NPS_DevCam");
+        RenderTexture rt = null;
+        Texture2D tex = null;
         try
         {
             var cam = go.AddComponent<Camera>();
@@ -487,13 +489,13 @@ internal static class Supplies
             cam.nearClipPlane = 0.05f;
             go.transform.position = new Vector3(x, y, z);
             go.transform.LookAt(new Vector3(lx, ly, lz));
-            var rt = new RenderTexture(1600, 900, 24);
+            rt = new RenderTexture(1600, 900, 24);
             cam.targetTexture = rt;
             cam.Render();
             // ReadPixels reads from the active render texture, so it has to be set here and
             // cleared afterwards.
             RenderTexture.active = rt;
-            var tex = new Texture2D(1600, 900, TextureFormat.RGB24, false);
+            tex = new Texture2D(1600, 900, TextureFormat.RGB24, false);
             tex.ReadPixels(new Rect(0, 0, 1600, 900), 0, 0);
             tex.Apply();
             RenderTexture.active = null;
@@ -504,12 +506,17 @@ internal static class Supplies
             var dir = Path.Combine(MelonEnvironment.UserDataDirectory, "Shots");
             Directory.CreateDirectory(dir);
             File.WriteAllBytes(Path.Combine(dir, name + ".png"), bytes);
-            UnityEngine.Object.Destroy(rt);
-            UnityEngine.Object.Destroy(tex);
             return "shot " + name;
         }
         catch (Exception ex) { return "shot failed: " + ex.Message; }
-        finally { UnityEngine.Object.Destroy(go); }
+        finally
+        {
+            // Also after a failed shot, the render target is cleared and both textures go.
+            if (rt != null && RenderTexture.active == rt) RenderTexture.active = null;
+            if (rt != null) UnityEngine.Object.Destroy(rt);
+            if (tex != null) UnityEngine.Object.Destroy(tex);
+            UnityEngine.Object.Destroy(go);
+        }
     }
 
     public static string DevWhere()

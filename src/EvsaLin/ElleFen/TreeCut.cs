@@ -32,6 +32,8 @@ namespace EvsaLin.ElleFen
         /// rebuild; Forget resets it for the next takeover.
         /// </summary>
         private static float _seenVersion = -1f;
+        // The last cut found no instancing manager or tree data yet, so the five-second check cuts again.
+        private static bool _retry;
 
         private static Transform Root()
         {
@@ -134,19 +136,21 @@ namespace EvsaLin.ElleFen
                 _leader = lead.name == "L|" + Me;
                 if (!_leader)
                 {
-                    // Stepping down drops the records but leaves the pots as they are; the new
-                    // leader cuts from whatever texture they show.
+                    // Stepping down puts the pots and sounds back and bumps the version, so the
+                    // new leader cuts again from the originals.
                     if (was) Forget();
                     return;
                 }
                 lead.localPosition = new Vector3(now, 0f, 0f);
                 float v = r.localPosition.x;
                 bool changed = v != _seenVersion;
-                // Every five seconds, re-cut when a pot no longer shows this mod's texture.
+                // Every five seconds, re-cut when a pot no longer shows this mod's texture, or when
+                // the last cut came before the trees had loaded.
                 if (!changed && now >= _checkAt)
                 {
                     _checkAt = now + 5f;
-                    if (Live.Count > 0)
+                    if (Live.Count > 0 && _retry) changed = true;
+                    else if (Live.Count > 0)
                         for (int i = 0; i < Sets.Count; i++)
                         {
                             Set s = Sets[i];
@@ -190,8 +194,9 @@ namespace EvsaLin.ElleFen
             // The float render texture makes even a texture the CPU can't read copyable, and the
             // linear setting keeps positions free of colour conversion.
             RenderTexture rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGBFloat, RenderTextureReadWrite.Linear);
-            Graphics.Blit(tex, rt);
+            // Read before the blit, which makes rt the active one.
             RenderTexture prev = RenderTexture.active;
+            Graphics.Blit(tex, rt);
             RenderTexture.active = rt;
             Texture2D copy = new Texture2D(w, h, TextureFormat.RGBAFloat, false, true);
             copy.ReadPixels(new Rect(0, 0, w, h), 0, 0);
@@ -210,15 +215,17 @@ namespace EvsaLin.ElleFen
             {
                 // Cuts start from the original textures, never from an earlier copy. The restart
                 // here happens only when no clearing is left; otherwise it follows the new cut.
-                Restore(Live.Count == 0);
+                bool restored = Restore(Live.Count == 0);
                 if (Live.Count == 0) return;
                 InstancingManager mgr = null;
                 try { mgr = Singleton<InstancingManager>.Instance; } catch { }
                 if (mgr == null) mgr = UnityEngine.Object.FindObjectOfType<InstancingManager>();
+                _retry = mgr == null || mgr.BackedInstanceObjects == null;
                 if (mgr != null && mgr.BackedInstanceObjects != null)
                 {
                     foreach (InstanceObjectData data in mgr.BackedInstanceObjects)
                     {
+                        if (data != null && data.PositionData == null && (data.Id ?? "").IndexOf("tree", StringComparison.OrdinalIgnoreCase) >= 0) _retry = true;
                         if (data == null || data.PositionData == null) continue;
                         string id = data.Id ?? "";
                         if (id.IndexOf("tree", StringComparison.OrdinalIgnoreCase) < 0) continue;
@@ -250,9 +257,9 @@ namespace EvsaLin.ElleFen
                         Sets.Add(new Set { D = data, Orig = orig, Mine = tex });
                         length += marked;
                     }
-                    if (length > 0)
+                    if (length > 0 || restored)
                     {
-                        // Restart instancing so the new textures are read.
+                        // Restart instancing so the new or restored textures are read.
                         try { mgr.DisableInstancing(); mgr.EnableInstancing(); } catch { }
                     }
                 }
@@ -273,26 +280,28 @@ namespace EvsaLin.ElleFen
             FortifyApi.Log("Trees: " + length + " tree(s) cleared off the lot (" + sounds + " trunk(s)).");
         }
 
-        /// <summary>No longer the leader: the records are dropped and the pots are left to whoever took over.</summary>
+        /// <summary>No longer the leader: the pots and sounds are put back, so whoever took over neither cuts from this mod's copies nor loses the switched-off sounds, and the version is bumped so it cuts again.</summary>
         private static void Forget()
         {
-            Sets.Clear();
-            Trunks.Clear();
+            Restore(true);
+            Bump();
             _seenVersion = -1f;
         }
 
-        /// <summary>Puts every pot back onto its original texture while it still shows the one this mod put on, destroys the cut copies and reactivates the switched-off sounds.</summary>
+        /// <summary>Puts every pot back onto its original texture while it still shows the one this mod put on, or a new leader's cut of it, destroys the cut copies and reactivates the switched-off sounds.</summary>
         /// <param name="restart">Whether instancing is restarted when a texture was put back.</param>
-        private static void Restore(bool restart)
+        /// <returns>Whether a texture was put back.</returns>
+        private static bool Restore(bool restart)
         {
             bool changed = false;
             foreach (Set s in Sets)
             {
                 try
                 {
-                    // The original goes back only while the pot still shows this mod's copy, so
-                    // someone else's texture is left alone; the copy is destroyed either way.
-                    if (s.D != null && s.Orig != null && s.Mine != null && s.D.PositionData != null && s.D.PositionData.GetInstanceID() == s.Mine.GetInstanceID())
+                    // The original goes back only while the pot still shows this mod's copy or a
+                    // cut made from it, so someone else's texture is left alone; the copy is
+                    // destroyed either way.
+                    if (s.D != null && s.Orig != null && s.Mine != null && s.D.PositionData != null && (s.D.PositionData.GetInstanceID() == s.Mine.GetInstanceID() || s.D.PositionData.name == "WS_TreeCut"))
                     { s.D.PositionData = s.Orig; changed = true; }
                     if (s.Mine != null) UnityEngine.Object.Destroy(s.Mine);
                 }
@@ -311,6 +320,7 @@ namespace EvsaLin.ElleFen
                 }
                 catch { }
             }
+            return changed;
         }
 
         /// <summary>Removes all of this mod's clearings and, as leader, applies the change at once.</summary>

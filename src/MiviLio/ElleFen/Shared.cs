@@ -159,7 +159,7 @@ namespace MiviLio.ElleFen
                     int len = SteamMatchmaking.GetLobbyChatEntry(lobby, _nextChat, out _, _buf, 8192, out _);
                     if (len <= 0) break;
                     _nextChat++;
-                    if (len >= Tag.Length + 2 && _buf[0] == (byte)'f' && _buf[3] == (byte)'2' && _buf[4] == (byte)'|')
+                    if (len >= Tag.Length + 2 && _buf[0] == (byte)Tag[0] && _buf[Tag.Length - 2] == (byte)Tag[Tag.Length - 2] && _buf[Tag.Length - 1] == (byte)Tag[Tag.Length - 1])
                     {
                         var bytes = new byte[len];
                         for (int i = 0; i < len; i++) bytes[i] = _buf[i];

@@ -112,7 +112,7 @@ namespace MiviLio.ElleFen
         /// The first "L|" marker under the root names the leader. Its x holds the time the leader
         /// last checked in. A leader silent for 3 seconds is replaced. The leader applies the
         /// clearings again when the version changes, or when a check finds that an edited
-        /// texture is no longer in use.
+        /// texture is no longer in use or that the trees had not loaded yet.
         /// </summary>
         public static void Update()
         {
@@ -145,8 +145,8 @@ namespace MiviLio.ElleFen
                 _leader = leader.name == "L|" + Me;
                 if (!_leader)
                 {
-                    // Forget drops what this copy tracked without restoring textures. The next
-                    // leader starts from version -1 and applies again.
+                    // Forget puts back what this copy changed, so the next leader cuts from the
+                    // originals, and bumps the version so that it applies again.
                     if (wasLeader) Forget();
                     return;
                 }
@@ -162,9 +162,10 @@ namespace MiviLio.ElleFen
                 if (!changed && now >= _checkAt)
                 {
                     _checkAt = now + 5f;
-                    // If the position data is gone or is no longer our edited copy, the clearings
-                    // are applied again.
-                    if (Live.Count > 0)
+                    // If the position data is gone, is no longer our edited copy, or had not loaded
+                    // at the last apply, the clearings are applied again.
+                    if (Live.Count > 0 && _retry) changed = true;
+                    else if (Live.Count > 0)
                         foreach (var s in Sets)
                             if (s.D == null || s.D.PositionData == null
                                 || s.Mine != null && s.D.PositionData.GetInstanceID() != s.Mine.GetInstanceID())
@@ -222,6 +223,9 @@ namespace MiviLio.ElleFen
         /// <summary>The version (the root's x) the clearings were last applied for.</summary>
         private static float _seenVersion = -1f;
 
+        /// <summary>The last apply found no instancing manager or tree data to cut yet.</summary>
+        private static bool _retry;
+
         /// <summary>
         /// Copies a texture through a temporary render texture into a new, readable float texture
         /// that this code owns.
@@ -233,10 +237,10 @@ namespace MiviLio.ElleFen
             // precision.
             var rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGBFloat,
                                                 RenderTextureReadWrite.Linear);
-            Graphics.Blit(tex, rt);
-            // The previously active render texture is put back afterwards, so whatever was bound
-            // is left as it was.
+            // The previously active render texture is read before the blit, which makes rt
+            // active, and is put back afterwards, so whatever was bound is left as it was.
             var prev = RenderTexture.active;
+            Graphics.Blit(tex, rt);
             RenderTexture.active = rt;
             var copy = new Texture2D(w, h, TextureFormat.RGBAFloat, false, true);
             // ReadPixels reads from the active render texture, which is why rt is made active
@@ -257,14 +261,17 @@ namespace MiviLio.ElleFen
             try
             {
                 // Each apply starts from the original textures, so edits never stack. Instancing
-                // is rebuilt here only when no clearings remain. Otherwise the rebuild after
-                // editing takes care of it.
-                Restore(restart: Live.Count == 0);
+                // is rebuilt here only when no clearings remain. Otherwise the rebuild below
+                // takes care of it.
+                bool restored = Restore(restart: Live.Count == 0);
                 if (Live.Count == 0) return;
 
                 InstancingManager m = null;
                 try { m = Singleton<InstancingManager>.Instance; } catch { }
                 if (m == null) m = Object.FindObjectOfType<InstancingManager>();
+                // Before the manager or its tree data has loaded nothing can be cut, so the
+                // check every 5 seconds applies again.
+                _retry = m == null || m.BackedInstanceObjects == null;
 
                 if (m != null && m.BackedInstanceObjects != null)
                 {
@@ -272,6 +279,8 @@ namespace MiviLio.ElleFen
                     while (it.MoveNext())
                     {
                         var d = it.Current;
+                        if (d != null && d.PositionData == null
+                            && (d.Id ?? "").IndexOf("tree", System.StringComparison.OrdinalIgnoreCase) >= 0) _retry = true;
                         if (d == null || d.PositionData == null) continue;
                         // Only instanced objects whose id contains "tree", in any case, are
                         // touched.
@@ -310,9 +319,9 @@ namespace MiviLio.ElleFen
                         trees += cut;
                     }
 
-                    if (trees > 0)
+                    if (trees > 0 || restored)
                     {
-                        // Rebuild the instancing so the edited position data is used.
+                        // Rebuild the instancing so the edited or restored position data is used.
                         try
                         {
                             m.DisableInstancing();
@@ -347,25 +356,30 @@ namespace MiviLio.ElleFen
             FortifyApi.FortifyApi.Log($"Trees: {trees} tree(s) cleared off the lot ({trunks} trunk(s)).");
         }
 
-        /// <summary>We no longer lead: drop what we were tracking, and the new leader takes over.</summary>
+        /// <summary>
+        /// We no longer lead: put back what we changed, so the new leader does not take our edited
+        /// copies for the originals nor lose the trunks we switched off, and bump the version so
+        /// that it applies again.
+        /// </summary>
         private static void Forget()
         {
-            Sets.Clear();
-            Trunks.Clear();
+            Restore(restart: true);
+            Bump();
             _seenVersion = -1f;
         }
 
-        private static void Restore(bool restart)
+        /// <summary>Returns whether an original was put back.</summary>
+        private static bool Restore(bool restart)
         {
             bool any = false;
             foreach (var s in Sets)
             {
                 try
                 {
-                    // The original goes back only if our copy is still the one in use. If
-                    // something else replaced it, that is left alone.
+                    // The original goes back only if our copy, or a new leader's edit of it, is
+                    // still the one in use. If something else replaced it, that is left alone.
                     if (s.D != null && s.Orig != null && s.Mine != null && s.D.PositionData != null
-                        && s.D.PositionData.GetInstanceID() == s.Mine.GetInstanceID())
+                        && (s.D.PositionData.GetInstanceID() == s.Mine.GetInstanceID() || s.D.PositionData.name == "WS_TreeCut"))
                     { s.D.PositionData = s.Orig; any = true; }
                     // The copy belongs to this code, so it is destroyed either way.
                     if (s.Mine != null) Object.Destroy(s.Mine);
@@ -387,6 +401,7 @@ namespace MiviLio.ElleFen
                 }
                 catch { }
             }
+            return any;
         }
 
         /// <summary>
