@@ -13,6 +13,8 @@ namespace EvsaLin.ElleFen
     internal static class TreeCut
     {
         private const string RootName = "WS_TreeClearings";
+        // The name every copy gives its cut textures, so Restore can tell another copy's cut from the game's own texture.
+        private const string CutName = "WS_TreeCut";
         private static GameObject _root;
         private static float _checkAt;
         // Only one loaded mod drives the clearings: the one named by the root's `L|` child. When that one stops refreshing it for three seconds, the next takes over.
@@ -203,7 +205,7 @@ namespace EvsaLin.ElleFen
             copy.Apply(false, false);
             RenderTexture.active = prev;
             RenderTexture.ReleaseTemporary(rt);
-            copy.filterMode = tex.filterMode; copy.wrapMode = tex.wrapMode; copy.name = "WS_TreeCut";
+            copy.filterMode = tex.filterMode; copy.wrapMode = tex.wrapMode; copy.name = CutName;
             return copy;
         }
 
@@ -225,10 +227,11 @@ namespace EvsaLin.ElleFen
                 {
                     foreach (InstanceObjectData data in mgr.BackedInstanceObjects)
                     {
-                        if (data != null && data.PositionData == null && (data.Id ?? "").IndexOf("tree", StringComparison.OrdinalIgnoreCase) >= 0) _retry = true;
-                        if (data == null || data.PositionData == null) continue;
+                        if (data == null) continue;
                         string id = data.Id ?? "";
                         if (id.IndexOf("tree", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                        // A tree pot whose texture hasn't loaded yet is cut at a later check.
+                        if (data.PositionData == null) { _retry = true; continue; }
                         Texture2D orig = data.PositionData;
                         Texture2D tex = Readable(orig);
                         Il2CppStructArray<Color> px = tex.GetPixels();
@@ -301,7 +304,7 @@ namespace EvsaLin.ElleFen
                     // The original goes back only while the pot still shows this mod's copy or a
                     // cut made from it, so someone else's texture is left alone; the copy is
                     // destroyed either way.
-                    if (s.D != null && s.Orig != null && s.Mine != null && s.D.PositionData != null && (s.D.PositionData.GetInstanceID() == s.Mine.GetInstanceID() || s.D.PositionData.name == "WS_TreeCut"))
+                    if (s.D != null && s.Orig != null && s.Mine != null && s.D.PositionData != null && (s.D.PositionData.GetInstanceID() == s.Mine.GetInstanceID() || s.D.PositionData.name == CutName))
                     { s.D.PositionData = s.Orig; changed = true; }
                     if (s.Mine != null) UnityEngine.Object.Destroy(s.Mine);
                 }

@@ -21,6 +21,12 @@ namespace MiviLio.ElleFen
         private const string RootName = "WS_TreeClearings";
 
         /// <summary>
+        /// Every copy of this code names its edited textures so, which lets Restore tell another
+        /// copy's edit from the game's own texture.
+        /// </summary>
+        private const string CutName = "WS_TreeCut";
+
+        /// <summary>
         /// Identifies this copy of the code in the names of the markers it owns.
         /// </summary>
         private static readonly string Me =
@@ -251,7 +257,7 @@ namespace MiviLio.ElleFen
             RenderTexture.ReleaseTemporary(rt);
             copy.filterMode = tex.filterMode;
             copy.wrapMode = tex.wrapMode;
-            copy.name = "WS_TreeCut";
+            copy.name = CutName;
             return copy;
         }
 
@@ -279,12 +285,12 @@ namespace MiviLio.ElleFen
                     while (it.MoveNext())
                     {
                         var d = it.Current;
-                        if (d != null && d.PositionData == null
-                            && (d.Id ?? "").IndexOf("tree", System.StringComparison.OrdinalIgnoreCase) >= 0) _retry = true;
-                        if (d == null || d.PositionData == null) continue;
+                        if (d == null) continue;
                         // Only instanced objects whose id contains "tree", in any case, are
                         // touched.
                         if ((d.Id ?? "").IndexOf("tree", System.StringComparison.OrdinalIgnoreCase) < 0) continue;
+                        // A tree whose position data has not loaded yet is cut at a later check.
+                        if (d.PositionData == null) { _retry = true; continue; }
 
                         var orig = d.PositionData;
                         var tex = Readable(orig);
@@ -379,7 +385,7 @@ namespace MiviLio.ElleFen
                     // The original goes back only if our copy, or a new leader's edit of it, is
                     // still the one in use. If something else replaced it, that is left alone.
                     if (s.D != null && s.Orig != null && s.Mine != null && s.D.PositionData != null
-                        && (s.D.PositionData.GetInstanceID() == s.Mine.GetInstanceID() || s.D.PositionData.name == "WS_TreeCut"))
+                        && (s.D.PositionData.GetInstanceID() == s.Mine.GetInstanceID() || s.D.PositionData.name == CutName))
                     { s.D.PositionData = s.Orig; any = true; }
                     // The copy belongs to this code, so it is destroyed either way.
                     if (s.Mine != null) Object.Destroy(s.Mine);
