@@ -456,7 +456,7 @@ internal static class Pets
 
     public static string DevMode(int mode)
     {
-        mode = Mathf.Clamp(mode, 0, 2);
+        mode = Mathf.Clamp(mode, Routine, Follow);
         foreach (var p in All) SetMode(p, mode);
         return "mode " + ModeNames[mode] + " for " + All.Count;
     }

@@ -307,7 +307,7 @@ internal sealed class Pet
     // Hidden while you were in a vehicle in follow mode: a new mode shows her, and FollowTick hides
     // her again if need be.
     if (!Root.gameObject.activeSelf) Root.gameObject.SetActive(true);
-    if (Data.Mode == 2) Wag(3f);
+    if (Data.Mode == Pets.Follow) Wag(3f);
   }
 
   /// <summary>She says hello — turns to you and wags her tail.</summary>
@@ -556,7 +556,7 @@ internal sealed class Pet
     if (Root == null) return;
     Vector3 me = Pets.MePos;
     float toMe = Vector3.Distance(Root.position, me);
-    bool follow = Data.Mode == 2;
+    bool follow = Data.Mode == Pets.Follow;
     // Follow mode always ticks, however far away she is; other modes skip pets more than 90 m off.
     if (!follow && toMe > 90f) return;   // too far from you to bother with
 
@@ -625,7 +625,7 @@ internal sealed class Pet
     // Next visit no sooner than 60–120 s after this one.
     if (_visiting) { _visiting = false; _nextVisit = Time.time + UnityEngine.Random.Range(60f, 120f); }   // finishing her hello
 
-    if (Data.Mode == 1)
+    if (Data.Mode == Pets.Roam)
     {
       if (Time.time > _nextVisit && toMe < 45f)
       {

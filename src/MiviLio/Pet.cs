@@ -1,7 +1,7 @@
 /*
  * Runs one pet as a loaded model under a given parent. The model moves with a NavMeshAgent where
  * the navmesh reaches, and with raycast ground-following where it does not. Tick is the per-frame
- * entry: it runs FollowTick when Data.Mode is 2 and Think otherwise, then settles the pet on real
+ * entry: it runs FollowTick when Data.Mode is Pets.Follow and Think otherwise, then settles the pet on real
  * surfaces through KeepOnTop, FollowSurface and NotFloating, and finally Animate poses the bones.
  * Activities form a small state machine: Go starts a walk and stores the follow-up Act in _then,
  * Arrived reports the end of the walk, and StartActivity turns _then into a timed Do. A station of
@@ -24,7 +24,7 @@ namespace MiviLio
     {
         /// <summary>
         /// Saved record for this pet: X/Y/Z and Yaw are the station spot, and Mode picks follow
-        /// (2), roaming (1) or home (any other value, as Think reads it).
+        /// (Pets.Follow), roaming (Pets.Roam) or home (any other value, as Think reads it).
         /// </summary>
         internal readonly PetData Data;
         internal readonly Breed Breed;
@@ -483,7 +483,7 @@ namespace MiviLio
             // FollowTick hides her again if need be.
             if (!Root.gameObject.activeSelf) Root.gameObject.SetActive(true);
             // Switching into follow mode starts a 3 s wag.
-            if (Data.Mode == 2) Wag(3f);
+            if (Data.Mode == Pets.Follow) Wag(3f);
         }
 
         internal void Greet()
@@ -823,9 +823,9 @@ namespace MiviLio
 
             // A pet that isn't following and is more than 90 units away runs nothing, not even
             // animation.
-            if (Data.Mode != 2 && toMe > 90f) return; // don't simulate what Natasha can't see
+            if (Data.Mode != Pets.Follow && toMe > 90f) return; // don't simulate what Natasha can't see
 
-            if (Data.Mode == 2) FollowTick(me, toMe); else Think(me, toMe);
+            if (Data.Mode == Pets.Follow) FollowTick(me, toMe); else Think(me, toMe);
 
             // Keep her feet on whatever is actually under her.
             if (Time.time > _groundAt)
@@ -875,7 +875,7 @@ namespace MiviLio
 
         /// <summary>
         /// Ends a walk by starting _then, runs any timed activity until it ends, then chooses the
-        /// next walk: roaming behaviour in mode 1, or the station routine otherwise.
+        /// next walk: roaming behaviour in Pets.Roam, or the station routine otherwise.
         /// </summary>
         private void Think(Vector3 me, float toMe)
         {
@@ -908,7 +908,7 @@ namespace MiviLio
                 _nextVisit = Time.time + Random.Range(60f, 120f);
             }
 
-            if (Data.Mode == 1)
+            if (Data.Mode == Pets.Roam)
             {
                 // "Roaming": she's building, so the pet keeps to its own patch — nosing
                 // around, now and then coming over to sit by her.

@@ -146,7 +146,7 @@ public sealed class PetsApp : PhoneApp
                 Button(r1, "Next mode", new Color(0.45f, 0.25f, 0.45f), 136, () =>
                 {
                     // Modes cycle 0 → 1 → 2 → 0, so ModeNames needs at least three entries.
-                    Pets.SetMode(pet, (pet.Data.Mode + 1) % 3);
+                    Pets.SetMode(pet, (pet.Data.Mode + 1) % Pets.ModeNames.Length);
                     _message = pet.Data.Name + ": " + Pets.ModeNames[pet.Data.Mode] + ".";
                     _shown = null;
                 });

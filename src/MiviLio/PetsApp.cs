@@ -179,7 +179,7 @@ public sealed class PetsApp : PhoneApp
                 {
                     // Modes cycle 0, 1, 2 and back to 0, and ModeNames is indexed by the same
                     // number.
-                    Pets.SetMode(pet, (pet.Data.Mode + 1) % 3);
+                    Pets.SetMode(pet, (pet.Data.Mode + 1) % Pets.ModeNames.Length);
                     _message = pet.Data.Name + ": " + Pets.ModeNames[pet.Data.Mode] + ".";
                     _shown = null;
                 });

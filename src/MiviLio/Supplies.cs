@@ -52,7 +52,7 @@ internal static class Supplies
             "A big round bolster bed for a dog. Give it to one of your pets in the Natasha's Pets app and that's where it sleeps."),
         Spec("nps_catbed", "Cat Bed", 80f, Kind.Bed, new UnityEngine.Color(0.55f, 0.35f, 0.6f), () => Bed("CatBed", 0.6f, new UnityEngine.Color(0.55f, 0.35f, 0.6f)),
             "A soft round bed for a cat (or a small dog). Give it to one of your pets in the Natasha's Pets app."),
-        Spec("nps_bowls", "Food and Water Bowls", Reach, Kind.Bowls, new UnityEngine.Color(0.72f, 0.74f, 0.78f), Bowls,
+        Spec("nps_bowls", "Food and Water Bowls", 40f, Kind.Bowls, new UnityEngine.Color(0.72f, 0.74f, 0.78f), Bowls,
             "Steel food and water bowls on a mat. Every pet nearby eats and drinks here."),
         Spec("nps_ball", "Tennis Ball", 10f, Kind.Toy, new UnityEngine.Color(0.8f, 0.9f, 0.15f), () => Ball("Ball", 0.075f, new UnityEngine.Color(0.8f, 0.9f, 0.15f)),
             "A fuzzy tennis ball. Any pet nearby can play with it."),
