@@ -50,8 +50,7 @@ internal static class Drawn
     /// </summary>
     internal static void Update()
     {
-        // The object cast tests the reference itself, not an overloaded equality.
-        if ((object)_on == null || !_on.Value) return;
+        if (_on == null || !_on.Value) return;
         if (Time.unscaledTime < _nextFixAt) return;
         // The next pass is scheduled before the work, so passes stay three seconds apart whatever
         // happens in them.

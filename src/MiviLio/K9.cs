@@ -294,8 +294,7 @@ internal static class K9
             var walking = _speed > 0.2f && !sit;
             _phase += Time.deltaTime * (walking ? Mathf.Lerp(6f, 14f, Mathf.InverseLerp(0.5f, 5f, _speed)) : 0f);
             var amp = walking ? Mathf.Lerp(25f, 40f, Mathf.InverseLerp(0.5f, 5f, _speed)) : 0f;
-            var s = Mathf.Sin(_phase);
-            var af = walking ? s * amp : 0f;
+            var af = walking ? Mathf.Sin(_phase) * amp : 0f;
 
             // Blend into the measured sit pose: legs swing by the pose's front and back angles,
             // the hind legs shorten, the body drops and pitches.

@@ -533,7 +533,7 @@ namespace MiviLio
                     var t = c.transform;
                     if (self != null && t.IsChildOf(self)) continue;
                     if (c.attachedRigidbody != null && !c.attachedRigidbody.isKinematic) continue;
-                    var n = (t.root.name ?? "");
+                    var n = t.root.name ?? "";
                     if (n.StartsWith("Player") || n == "NPCs") continue;
                     if (hit.normal.y > 0.6f) continue;   // standing on something is not a wall
                     return true;

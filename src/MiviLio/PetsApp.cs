@@ -83,8 +83,7 @@ public sealed class PetsApp : PhoneApp
         _head.supportRichText = true;
         Place(_head.rectTransform, -44f, 50f, 30f);
 
-        ScrollRect scroll = null;
-        _list = UIFactory.ScrollableVerticalList("PetsList", panel.transform, out scroll);
+        _list = UIFactory.ScrollableVerticalList("PetsList", panel.transform, out var scroll);
         _list.sizeDelta = new Vector2(0f, _list.sizeDelta.y);
         var rt = scroll.GetComponent<RectTransform>();
         if (rt != null)
@@ -310,7 +309,7 @@ public sealed class PetsApp : PhoneApp
             for (var x = 0; x < s; x++)
             {
                 var c = bg;
-                float ex = (x - 64f), ey = (y - 50f);
+                float ex = x - 64f, ey = y - 50f;
                 // For example, the pixel (64, 70) gives 0 + 400/650, about 0.62, which is under 1
                 // and so falls inside the pad.
                 if (ex * ex / 900f + ey * ey / 650f < 1f) c = paw;

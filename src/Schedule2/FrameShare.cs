@@ -149,7 +149,7 @@ namespace Schedule2
                         if (npc == null) continue;
                         // Keyed by the native object so an Info, with its cached lookups, survives
                         // rereads of the same NPC.
-                        nint key = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)npc).Pointer;
+                        nint key = npc.Pointer;
                         // An entry whose Npc has gone null is replaced with a fresh one.
                         if (!_byKey.TryGetValue(key, out Info info) || info.Npc == null) { info = new Info { Key = key, Npc = npc }; _byKey[key] = info; }
                         _list.Add(info);

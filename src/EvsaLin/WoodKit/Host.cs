@@ -18,7 +18,6 @@ using Il2CppScheduleOne.UI.Shop;
 using MelonLoader;
 using S1API.UI;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.UI;
 
 namespace EvsaLin.WoodKit;
@@ -104,14 +103,14 @@ public static class Host
         if (load != null && load != _load)
         {
             _load = load;
-            load.onLoadComplete.AddListener((UnityAction)Loaded);
-            load.onPreSceneChange.AddListener((UnityAction)Leaving);
+            load.onLoadComplete.AddListener(Loaded);
+            load.onPreSceneChange.AddListener(Leaving);
         }
         var save = SaveManager.Instance;
         if (save != null && save != _save)
         {
             _save = save;
-            save.onSaveStart.AddListener((UnityAction)Saving);
+            save.onSaveStart.AddListener(Saving);
         }
     }
 

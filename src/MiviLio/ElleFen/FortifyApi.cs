@@ -52,14 +52,14 @@ internal static class FortifyApi
         var load = LoadManager.Instance;
         if (load != null && load != _hooked)
         {
-            load.onLoadComplete.AddListener((UnityEngine.Events.UnityAction)Load);
-            load.onPreSceneChange.AddListener((UnityEngine.Events.UnityAction)Exit);
+            load.onLoadComplete.AddListener(Load);
+            load.onPreSceneChange.AddListener(Exit);
             _hooked = load;
         }
         var save = SaveManager.Instance;
         if (save != null && save != _hookedSave)
         {
-            save.onSaveStart.AddListener((UnityEngine.Events.UnityAction)Save);
+            save.onSaveStart.AddListener(Save);
             _hookedSave = save;
         }
     }
