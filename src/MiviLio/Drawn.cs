@@ -16,7 +16,7 @@ internal static class Drawn
     /// <summary>
     /// Range squared: 100 × 100.
     /// </summary>
-    const float PrefVisibilitySqr = 10000f;            // Avatar._visibilityRangeSqr
+    const float VisibilitySqr = Range * Range;            // Avatar._visibilityRangeSqr
 
     static MelonPreferences_Entry<bool> _on;
     static float _nextFixAt;
@@ -39,7 +39,7 @@ internal static class Drawn
             if (av == null) return;
             // Ranges are only raised, never lowered, so larger values are kept.
             if (av._cullingRange < Range) av._cullingRange = Range;
-            if (av._visibilityRangeSqr < PrefVisibilitySqr) av._visibilityRangeSqr = PrefVisibilitySqr;
+            if (av._visibilityRangeSqr < VisibilitySqr) av._visibilityRangeSqr = VisibilitySqr;
         }
         catch { }
     }

@@ -25,7 +25,7 @@ namespace MiviLio
         /// <summary>A dog walking beside one officer, keyed by the officer's native pointer.</summary>
         private sealed class Dog
         {
-            private S1.Police.PoliceOfficer _o;
+            private S1.Police.PoliceOfficer _officer;
             private Transform _root, _model, _body, _head, _tail;
             private readonly Transform[] _legs = new Transform[4];
             private readonly Quaternion[] _legRot = new Quaternion[4];
@@ -35,7 +35,7 @@ namespace MiviLio
 
             internal static Dog Make(S1.Police.PoliceOfficer o, Transform parent)
             {
-                var d = new Dog { _o = o };
+                var d = new Dog { _officer = o };
                 try
                 {
                     var root = new GameObject("K9_" + o.name);
@@ -99,18 +99,18 @@ namespace MiviLio
             {
                 try
                 {
-                    if (_o == null || _root == null || !_o.gameObject.activeInHierarchy) return false;
+                    if (_officer == null || _root == null || !_officer.gameObject.activeInHierarchy) return false;
 
                     bool onFoot = false;
                     try
                     {
                         // A body search counts as on foot, so the dog keeps beside the handler
                         // during the search it caused.
-                        onFoot = (_o.FootPatrolBehaviour != null && _o.FootPatrolBehaviour.Active)
-                              || (_o.BodySearchBehaviour != null && _o.BodySearchBehaviour.Active);
+                        onFoot = (_officer.FootPatrolBehaviour != null && _officer.FootPatrolBehaviour.Active)
+                              || (_officer.BodySearchBehaviour != null && _officer.BodySearchBehaviour.Active);
                     }
                     catch { }
-                    var oPos = _o.transform.position;
+                    var oPos = _officer.transform.position;
                     // Returning false makes Update destroy the dog and drop its key. A later scan
                     // may then give the officer a new one.
                     if (Vector3.Distance(oPos, me) > 120f) return false; // off in the distance; leave him be
@@ -120,7 +120,7 @@ namespace MiviLio
 
                     Vector3 next = _root.position;
                     bool inCar = false;
-                    try { inCar = _o.IsInVehicle; } catch { }
+                    try { inCar = _officer.IsInVehicle; } catch { }
 
                     // A body search that is still active keeps the dog standing even if the
                     // officer is in a car.
@@ -138,7 +138,7 @@ namespace MiviLio
                     }
                     else
                     {
-                        Vector3 want = oPos - _o.transform.forward * 0.8f + _o.transform.right * 0.6f;
+                        Vector3 want = oPos - _officer.transform.forward * 0.8f + _officer.transform.right * 0.6f;
                         Vector3 to = want - next; to.y = 0f;
                         float gap = to.magnitude;
                         // The dog only jumps straight to its spot when the player cannot see that
@@ -160,7 +160,7 @@ namespace MiviLio
                         }
                         else
                         {
-                            Face(next + _o.transform.forward);
+                            Face(next + _officer.transform.forward);
                         }
                     }
 
@@ -200,7 +200,7 @@ namespace MiviLio
                             // For 8 s the dog stops following and faces the player. The alert
                             // check above also blocks further sniffs during that time.
                             _alertUntil = Time.time + 8f;
-                            Alert(_o);
+                            Alert(_officer);
                         }
                     }
 

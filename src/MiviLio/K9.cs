@@ -46,7 +46,7 @@ internal static class K9
         /// </summary>
         private readonly Transform[] _legs = new Transform[4];
         private readonly Quaternion[] _legRot = new Quaternion[4];
-        private PoliceOfficer _o;
+        private PoliceOfficer _officer;
         private Transform _root, _model, _body, _head, _tail;
         private Quaternion _bodyRot, _headRot, _tailRot;
         private Vector3 _modelPos;
@@ -72,7 +72,7 @@ internal static class K9
         /// </summary>
         internal static Dog Make(PoliceOfficer o, Transform parent)
         {
-            var d = new Dog { _o = o };
+            var d = new Dog { _officer = o };
             try
             {
                 var go = new GameObject("K9_" + o.name);
@@ -88,10 +88,10 @@ internal static class K9
                 d._body = Find(d._model, "Body");
                 d._head = Find(d._model, "Head");
                 d._tail = Find(d._model, "Tail");
-                string[] ln = { "LegFL", "LegFR", "LegBL", "LegBR" };
+                string[] legNames = { "LegFL", "LegFR", "LegBL", "LegBR" };
                 for (var i = 0; i < 4; i++)
                 {
-                    d._legs[i] = Find(d._model, ln[i]);
+                    d._legs[i] = Find(d._model, legNames[i]);
                     if (d._legs[i] != null) d._legRot[i] = d._legs[i].localRotation;
                 }
 
@@ -140,18 +140,18 @@ internal static class K9
         {
             try
             {
-                if (_o == null || _root == null || !_o.gameObject.activeInHierarchy) return false;
+                if (_officer == null || _root == null || !_officer.gameObject.activeInHierarchy) return false;
                 var patrol = false;
                 try
                 {
-                    patrol = (_o.FootPatrolBehaviour != null && _o.FootPatrolBehaviour.Active) ||
-                             (_o.BodySearchBehaviour != null && _o.BodySearchBehaviour.Active);
+                    patrol = (_officer.FootPatrolBehaviour != null && _officer.FootPatrolBehaviour.Active) ||
+                             (_officer.BodySearchBehaviour != null && _officer.BodySearchBehaviour.Active);
                 }
                 catch
                 {
                 }
 
-                var op = _o.transform.position;
+                var op = _officer.transform.position;
                 // Scan only adds dogs within 90 m, so this 120 m cut-off leaves a margin that
                 // stops dogs being made and dropped at one boundary.
                 if (Vector3.Distance(op, me) > 120f) return false;
@@ -161,7 +161,7 @@ internal static class K9
                 var inVehicle = false;
                 try
                 {
-                    inVehicle = _o.IsInVehicle;
+                    inVehicle = _officer.IsInVehicle;
                 }
                 catch
                 {
@@ -183,7 +183,7 @@ internal static class K9
                 else
                 {
                     // Heel behind the officer on his right side, so she walks with him and turns when he does.
-                    var target = op - _o.transform.forward * 0.8f + _o.transform.right * 0.6f;
+                    var target = op - _officer.transform.forward * 0.8f + _officer.transform.right * 0.6f;
                     // Height is ignored so the distance and step are horizontal; the ground
                     // raycast below sets y.
                     var diff = target - p;
@@ -202,7 +202,7 @@ internal static class K9
                     }
                     else
                     {
-                        Face(p + _o.transform.forward);
+                        Face(p + _officer.transform.forward);
                     }
                 }
 
@@ -235,7 +235,7 @@ internal static class K9
                     {
                         Sniffed(); // and the shared cooldown holds for all dogs
                         _alertUntil = Time.time + 8f;
-                        Alert(_o);
+                        Alert(_officer);
                     }
                 }
 
@@ -302,25 +302,25 @@ internal static class K9
             // At 2.5 per second a full sit takes 0.4 s, eased by SmoothStep. If the pose
             // measurement failed, legs and body stay standing, but the head and tail still switch
             // to their sitting motion.
-            var sp = _sitPose.Ok ? Mathf.SmoothStep(0f, 1f, _sitAmt) : 0f;
-            float[] angles = { af + _sitPose.Front * sp, -af + _sitPose.Front * sp, -af + _sitPose.Back * sp, af + _sitPose.Back * sp };
+            var sitBlend = _sitPose.Ok ? Mathf.SmoothStep(0f, 1f, _sitAmt) : 0f;
+            float[] angles = { af + _sitPose.Front * sitBlend, -af + _sitPose.Front * sitBlend, -af + _sitPose.Back * sitBlend, af + _sitPose.Back * sitBlend };
             for (var i = 0; i < 4; i++)
                 if (_legs[i] != null)
                 {
                     _legs[i].localRotation = _legRot[i] * Quaternion.Euler(angles[i], 0f, 0f);
                     // Only the hind legs (indices 2 and 3) shrink toward BackScale while sitting.
-                    _legs[i].localScale = new Vector3(1f, i >= 2 ? Mathf.Lerp(1f, _sitPose.BackScale, sp) : 1f, 1f);
+                    _legs[i].localScale = new Vector3(1f, i >= 2 ? Mathf.Lerp(1f, _sitPose.BackScale, sitBlend) : 1f, 1f);
                 }
 
             // The absolute sine bounces the body up to 2 cm, twice per gait cycle.
             var bounce = walking ? Mathf.Abs(Mathf.Sin(_phase)) * 0.02f : 0f;
-            _model.localPosition = _modelPos + new Vector3(0f, -_sitPose.Drop * sp + bounce, 0f);
-            if (_body != null) _body.localRotation = _bodyRot * Quaternion.Euler(-_sitPose.Pitch * sp, 0f, 0f);
+            _model.localPosition = _modelPos + new Vector3(0f, -_sitPose.Drop * sitBlend + bounce, 0f);
+            if (_body != null) _body.localRotation = _bodyRot * Quaternion.Euler(-_sitPose.Pitch * sitBlend, 0f, 0f);
             // Sitting tilts the head with the body pitch and adds a quick downward bob. Standing
             // nods gently, with a higher head while walking, and sways from side to side.
             if (_head != null)
                 _head.localRotation = _headRot * Quaternion.Euler(
-                    sit ? _sitPose.Pitch * 0.8f * sp - 14f + Mathf.Abs(Mathf.Sin(t * 9f)) * -8f :
+                    sit ? _sitPose.Pitch * 0.8f * sitBlend - 14f + Mathf.Abs(Mathf.Sin(t * 9f)) * -8f :
                     (walking ? 12f : 4f) + Mathf.Sin(t * 2.3f) * 6f,
                     sit ? 0f : Mathf.Sin(t * 0.9f) * 14f, 0f);
             if (_tail != null)
@@ -604,13 +604,13 @@ internal static class K9
             if (!handoverByPlayer || ReferenceEquals(contract, null)) return;
             var p = Player.Local;
             if (ReferenceEquals(p, null)) return;
-            var np = HelperNear(p.transform.position, 12f);
-            if (np == null) return;
+            var helper = HelperNear(p.transform.position, 12f);
+            if (helper == null) return;
             var tip = Mathf.Round(contract.Payment * 0.1f);
             if (tip < 1f) return;
             Money.ChangeCashBalance(tip, true, true);
-            np.Greet();
-            ElleFen.FortifyApi.Notify(np.Data.Name, $"The customer loved {np.Data.Name}: +${tip:N0} tip.");
+            helper.Greet();
+            ElleFen.FortifyApi.Notify(helper.Data.Name, $"The customer loved {helper.Data.Name}: +${tip:N0} tip.");
         }
         catch
         {
@@ -648,8 +648,8 @@ internal static class K9
     /// </summary>
     public static string DevState()
     {
-        var s = 0;
-        var f = 0;
+        var active = 0;
+        var onFoot = 0;
         try
         {
             var all = PoliceOfficer.Officers;
@@ -657,10 +657,10 @@ internal static class K9
             {
                 var o = all[i];
                 if (ReferenceEquals(o, null) || !o.gameObject.activeInHierarchy) continue;
-                s++;
+                active++;
                 try
                 {
-                    if (o.FootPatrolBehaviour != null && o.FootPatrolBehaviour.Active) f++;
+                    if (o.FootPatrolBehaviour != null && o.FootPatrolBehaviour.Active) onFoot++;
                 }
                 catch
                 {
@@ -672,6 +672,6 @@ internal static class K9
         }
 
         return
-            $"dogs {Dogs.Count}, officers {s}, on foot {f}, scent {Scent():0.00}, helper pets {Pets.All.FindAll(p => p.Breed.K9).Count}";
+            $"dogs {Dogs.Count}, officers {active}, on foot {onFoot}, scent {Scent():0.00}, helper pets {Pets.All.FindAll(p => p.Breed.K9).Count}";
     }
 }

@@ -191,7 +191,7 @@ namespace MiviLio
             try
             {
                 _model = GltfLoader.LoadEmbedded(_breed.Model, _root.transform).transform;
-                var dead = Find(_model, "Cube"); if (dead != null) UnityEngine.Object.Destroy(dead.gameObject);
+                var cube = Find(_model, "Cube"); if (cube != null) UnityEngine.Object.Destroy(cube.gameObject);
                 // Includes inactive children, so no part of the model keeps a collider.
                 foreach (var c in _model.GetComponentsInChildren<Collider>(true)) UnityEngine.Object.Destroy(c);
                 foreach (var rend in _model.GetComponentsInChildren<Renderer>(true)) rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;

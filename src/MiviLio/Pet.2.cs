@@ -30,7 +30,7 @@ internal sealed class Pet
   private Transform _food, _water, _bed, _toy;
   private Vector3 _toyHome;
   // Starter supplies, swapped for placed ones whenever there are any
-  private Transform _sFood, _sWater, _sBed, _sToy;
+  private Transform _starterFood, _starterWater, _starterBed, _starterToy;
   private bool _perchBed, _toyHangs, _perched;
   private float _suppliesAt;
 
@@ -41,7 +41,7 @@ internal sealed class Pet
   private float _nextVisit;
   private bool _visiting;
   private float _repath;
-  private float _phase, _pose, _wagUntil;
+  private float _phase, _lying, _wagUntil;
   private float _stuckSince;
   private Vector3 _lastPos;
   private float _groundAt;
@@ -170,7 +170,7 @@ internal sealed class Pet
     Prim(PrimitiveType.Cylinder, _bed, new Vector3(0f, 0.09f, 0f), new Vector3(bedSize * 0.8f, 0.03f, bedSize * 0.8f), cushion);
 
     // A nudged placed toy goes back to its local origin, and the new starter toy is one that rolls.
-    if (_toy != null && _toy != _sToy && !_toyHangs) { try { _toy.localPosition = Vector3.zero; } catch { } }
+    if (_toy != null && _toy != _starterToy && !_toyHangs) { try { _toy.localPosition = Vector3.zero; } catch { } }
     _toyHangs = false;
     _toy = new GameObject("Toy").transform;
     _toy.SetParent(_station.transform, false);
@@ -181,7 +181,7 @@ internal sealed class Pet
     SnapToGround(_station.transform);
     // Taken after snapping, so the toy's home is its grounded position.
     _toyHome = _toy.position;
-    _sFood = _food; _sWater = _water; _sBed = _bed; _sToy = _toy;
+    _starterFood = _food; _starterWater = _water; _starterBed = _bed; _starterToy = _toy;
     _suppliesAt = 0f;
   }
 
@@ -192,27 +192,27 @@ internal sealed class Pet
   private void UseSupplies(bool newToy)
   {
     // Nothing to fall back on until BuildStation has made the starter supplies.
-    if (_sFood == null) return;
+    if (_starterFood == null) return;
     if (!newToy && Time.time < _suppliesAt) return;
     // Throttled to once every 2 s; asking for a new toy skips the wait.
     _suppliesAt = Time.time + 2f;
     bool cat = Breed.Cat;
 
     var bed = Supplies.BedOf(Data.Id);
-    _bed = bed != null ? Supplies.Spot(bed, "Sleep") : _sBed;
+    _bed = bed != null ? Supplies.Spot(bed, "Sleep") : _starterBed;
     _perchBed = bed != null;
-    _sBed.gameObject.SetActive(bed == null);
+    _starterBed.gameObject.SetActive(bed == null);
 
     var bowls = Supplies.NearestBowls(StationPos);
-    _food = bowls != null ? Supplies.Spot(bowls, "Food") : _sFood;
-    _water = bowls != null ? Supplies.Spot(bowls, "Water") : _sWater;
-    _sFood.gameObject.SetActive(bowls == null);
-    _sWater.gameObject.SetActive(bowls == null);
+    _food = bowls != null ? Supplies.Spot(bowls, "Food") : _starterFood;
+    _water = bowls != null ? Supplies.Spot(bowls, "Water") : _starterWater;
+    _starterFood.gameObject.SetActive(bowls == null);
+    _starterWater.gameObject.SetActive(bowls == null);
 
     var toys = Supplies.ToysNear(StationPos, cat);
-    _sToy.gameObject.SetActive(toys.Count == 0);
+    _starterToy.gameObject.SetActive(toys.Count == 0);
     // With no placed toys she falls back to the starter toy and its home; nothing more to pick.
-    if (toys.Count == 0) { if (_toy != _sToy) { _toy = _sToy; _toyHome = _toy.position; _toyHangs = false; } return; }
+    if (toys.Count == 0) { if (_toy != _starterToy) { _toy = _starterToy; _toyHome = _toy.position; _toyHangs = false; } return; }
     bool inUse = false;
     // Her current toy still counts as in use only while it is among the toys found near the
     // station.
@@ -223,7 +223,7 @@ internal sealed class Pet
       var spot = Supplies.Spot(t, "Toy");
       if (spot != _toy)
       {
-        if (_toy != null && _toy != _sToy && !_toyHangs)
+        if (_toy != null && _toy != _starterToy && !_toyHangs)
         {
           // A nudged toy's spot goes back to its local origin before she switches; hanging toys
           // swing in place and are left as they are.
@@ -734,7 +734,7 @@ internal sealed class Pet
   {
     string N(Transform t) => t == null ? "-" : (t.parent != null ? t.parent.name + "/" : "") + t.name;
     UseSupplies(false);
-    return $"{Data.Name} act={_act} pos={Root.position} bed={N(_bed)} food={N(_food)} toy={N(_toy)} starterBed={_sBed != null && _sBed.gameObject.activeSelf}";
+    return $"{Data.Name} act={_act} pos={Root.position} bed={N(_bed)} food={N(_food)} toy={N(_toy)} starterBed={_starterBed != null && _starterBed.gameObject.activeSelf}";
   }
 
   internal void DevSleep() { UseSupplies(false); Go(_bed.position, Act.Sleep); }
@@ -877,7 +877,7 @@ internal sealed class Pet
       case Act.Play: play = 0.6f + 0.4f * Mathf.Sin(now * 5f); break;
     }
     // At 1.5 a second the sleep pose takes about 0.67 s to settle fully in or out.
-    _pose = Mathf.MoveTowards(_pose, sleep, dt * 1.5f);
+    _lying = Mathf.MoveTowards(_lying, sleep, dt * 1.5f);
 
     // Four feet — FL,FR,BL,BR — two diagonal pairs swinging together.
     float sh = Breed.Cat ? 0.2f : 0.42f;
@@ -893,15 +893,15 @@ internal sealed class Pet
     for (int i = 0; i < 4; i++)
     {
       // Sleeping folds the front legs forward and the back legs back, 85° at full pose.
-      float fold = _pose * (i < 2 ? -85f : 85f);
+      float fold = _lying * (i < 2 ? -85f : 85f);
       if (_legs[i] != null) _legs[i].localRotation = _legRot[i] * Quaternion.Euler(wish[i] + fold, 0f, 0f);
     }
 
     // Sleeping, sitting, squatting and playing lower her; walking adds a
     // little bounce, sleeping a slow breath.
-    float settle = sh * (0.85f * _pose + 0.3f * sit + 0.3f * potty + 0.25f * play);
+    float settle = sh * (0.85f * _lying + 0.3f * sit + 0.3f * potty + 0.25f * play);
     float spring = moving ? Mathf.Abs(Mathf.Sin(_phase)) * 0.02f : 0f;
-    float breath = _pose > 0.5f ? Mathf.Sin(now * 1.4f) * 0.006f : 0f;
+    float breath = _lying > 0.5f ? Mathf.Sin(now * 1.4f) * 0.006f : 0f;
     _model.localPosition = _modelPos + new Vector3(0f, -settle + spring + breath, 0f);
 
     if (_body != null)
@@ -910,8 +910,8 @@ internal sealed class Pet
     {
       float look = _act == Act.Eat || _act == Act.Drink ? Mathf.Sin(now * (_act == Act.Drink ? 9f : 5f)) * 6f : 0f;
       float nod = _act == Act.Greet || (_act == Act.Sit && _visiting) ? -12f : 0f;
-      float curled = _pose * 22f;   // sleeping, head comes down
-      _head.localRotation = _headRot * Quaternion.Euler(48f * eat + look + nod + curled + 20f * sit * 0f, Mathf.Sin(now * 0.7f + _phase) * (moving ? 4f : 8f) * (1f - _pose), 0f);
+      float curled = _lying * 22f;   // sleeping, head comes down
+      _head.localRotation = _headRot * Quaternion.Euler(48f * eat + look + nod + curled + 20f * sit * 0f, Mathf.Sin(now * 0.7f + _phase) * (moving ? 4f : 8f) * (1f - _lying), 0f);
     }
     if (_tail != null)
     {
@@ -919,7 +919,7 @@ internal sealed class Pet
       float wag = now < _wagUntil || _act == Act.Play ? Mathf.Sin(now * (Breed.Cat ? 4f : 14f)) * (Breed.Cat ? 18f : 32f) : Mathf.Sin(now * 1.3f) * 6f;
       float cock = potty * 35f + (Breed.Cat ? Mathf.Sin(now * 0.9f) * 8f : 0f);   // cats also sway it slowly
       // The tail quiets as she falls asleep: sway stops and the wag shrinks to a fifth.
-      _tail.localRotation = _tailRot * Quaternion.Euler(cock * (1f - _pose), wag * (1f - _pose * 0.8f), 0f);
+      _tail.localRotation = _tailRot * Quaternion.Euler(cock * (1f - _lying), wag * (1f - _lying * 0.8f), 0f);
     }
   }
 

@@ -76,7 +76,7 @@ namespace MiviLio
         private Vector3 _toyHome;
         // The pet's own starter bowls, bed and toy. If a placed bowl, bed or
         // toy is nearby, those stand in for the plastic ones.
-        private Transform _sFood, _sWater, _sBed, _sToy;
+        private Transform _starterFood, _starterWater, _starterBed, _starterToy;
         /// <summary>
         /// True when the bed is a placed one, so StartActivity perches her onto its spot.
         /// </summary>
@@ -129,7 +129,7 @@ namespace MiviLio
         /// <summary>
         /// Lying-down amount, from 0 (standing) to 1 (fully down).
         /// </summary>
-        private float _pose;
+        private float _lying;
         private float _wagUntil;
         /// <summary>
         /// Stuck detection: the time she last moved 0.2 units, and the position she moved from.
@@ -322,7 +322,7 @@ namespace MiviLio
 
             // A loose placed toy she was pushing goes back to its origin, as in UseSupplies, and
             // the new starter toy rolls.
-            if (_toy != null && _toy != _sToy && !_toyHangs)
+            if (_toy != null && _toy != _starterToy && !_toyHangs)
             {
                 try { _toy.localPosition = Vector3.zero; } catch { }
             }
@@ -340,10 +340,10 @@ namespace MiviLio
 
             // The starter pieces are kept so UseSupplies can fall back to them and hide or show
             // them.
-            _sFood = _food;
-            _sWater = _water;
-            _sBed = _bed;
-            _sToy = _toy;
+            _starterFood = _food;
+            _starterWater = _water;
+            _starterBed = _bed;
+            _starterToy = _toy;
             // Zero forces the next UseSupplies call to rescan at once.
             _suppliesAt = 0f;
         }
@@ -353,28 +353,28 @@ namespace MiviLio
         private void UseSupplies(bool newToy)
         {
             // Before BuildStation has run there are no starter pieces to fall back on.
-            if (_sFood == null) return;
+            if (_starterFood == null) return;
             if (!newToy && Time.time < _suppliesAt) return;
             _suppliesAt = Time.time + 2f;
             bool cat = Breed.Cat;
 
             var bed = Supplies.BedOf(Data.Id);
-            _bed = bed != null ? Supplies.Spot(bed, "Sleep") : _sBed;
+            _bed = bed != null ? Supplies.Spot(bed, "Sleep") : _starterBed;
             _perchBed = bed != null;
-            _sBed.gameObject.SetActive(bed == null);
+            _starterBed.gameObject.SetActive(bed == null);
 
             var pair = Supplies.NearestBowls(StationPos);
-            _food = pair != null ? Supplies.Spot(pair, "Food") : _sFood;
-            _water = pair != null ? Supplies.Spot(pair, "Water") : _sWater;
-            _sFood.gameObject.SetActive(pair == null);
-            _sWater.gameObject.SetActive(pair == null);
+            _food = pair != null ? Supplies.Spot(pair, "Food") : _starterFood;
+            _water = pair != null ? Supplies.Spot(pair, "Water") : _starterWater;
+            _starterFood.gameObject.SetActive(pair == null);
+            _starterWater.gameObject.SetActive(pair == null);
 
             var toys = Supplies.ToysNear(StationPos, cat);
-            _sToy.gameObject.SetActive(toys.Count == 0);
+            _starterToy.gameObject.SetActive(toys.Count == 0);
             if (toys.Count == 0)
             {
                 // Back to the starter toy: reset its home and mark it as a toy that rolls.
-                if (_toy != _sToy) { _toy = _sToy; _toyHome = _toy.position; _toyHangs = false; }
+                if (_toy != _starterToy) { _toy = _starterToy; _toyHome = _toy.position; _toyHangs = false; }
                 return;
             }
 
@@ -390,7 +390,7 @@ namespace MiviLio
 
             // A loose placed toy pushed around by PlayTick goes back to its parent's origin before
             // the pet moves on; errors, such as a destroyed toy, are ignored.
-            if (_toy != null && _toy != _sToy && !_toyHangs)
+            if (_toy != null && _toy != _starterToy && !_toyHangs)
             {
                 try { _toy.localPosition = Vector3.zero; } catch { }
             }
@@ -678,13 +678,13 @@ namespace MiviLio
             _perched = false;
             var me = Pets.Me;
             var mp = Pets.MePos;
-            var back = me != null ? me.transform : null;
-            Vector3 at = mp + (back != null ? -back.forward * 1.2f + back.right * 0.6f : Vector3.back * 1.2f);
+            var facing = me != null ? me.transform : null;
+            Vector3 at = mp + (facing != null ? -facing.forward * 1.2f + facing.right * 0.6f : Vector3.back * 1.2f);
 
             // If that spot is across a wall, refuse it and pick a side that isn't.
-            if (back != null && WallBetween(mp, at, Root))
+            if (facing != null && WallBetween(mp, at, Root))
             {
-                Vector3 f = back.forward, r = back.right;
+                Vector3 f = facing.forward, r = facing.right;
                 // The offsets are tried in order, and the first one clear of walls wins; if all
                 // are blocked, the first aim is kept.
                 foreach (var offset in new[] {
@@ -1018,7 +1018,7 @@ namespace MiviLio
         {
             string N(Transform t) => t == null ? "-" : (t.parent != null ? t.parent.name + "/" : "") + t.name;
             UseSupplies(false);
-            return $"{Data.Name} act={_act} pos={Root.position} bed={N(_bed)} food={N(_food)} toy={N(_toy)} starterBed={_sBed != null && _sBed.gameObject.activeSelf}";
+            return $"{Data.Name} act={_act} pos={Root.position} bed={N(_bed)} food={N(_food)} toy={N(_toy)} starterBed={_starterBed != null && _starterBed.gameObject.activeSelf}";
         }
 
         internal void DevSleep()
@@ -1074,8 +1074,8 @@ namespace MiviLio
             if (!Root.gameObject.activeSelf) Root.gameObject.SetActive(true);
 
             // Pets spread out behind her, alternating sides.
-            var back = player != null ? player.transform : null;
-            var behind = back != null ? -back.forward : Vector3.back;
+            var facing = player != null ? player.transform : null;
+            var behind = facing != null ? -facing.forward : Vector3.back;
             int idx = Pets.All.IndexOf(this);
             // Heel slots by list index: 0 → +25° at 2.2, 1 → −25° at 2.2, 2 → +47° at 2.7, 3 →
             // −47° at 2.7, rotated from the player's back direction.
@@ -1149,20 +1149,20 @@ namespace MiviLio
             float rate = moving ? Mathf.Lerp(6f, 14f, Mathf.InverseLerp(0.5f, 5f, speed)) : 0f;
             _phase += dt * rate;
 
-            float sleep = 0f, sitl = 0f, headDown = 0f, wag = 0f;
+            float sleep = 0f, sitting = 0f, headDown = 0f, potty = 0f;
             float t = Time.time;
             switch (_act)
             {
                 case Act.Sleep: sleep = 1f; break;
-                case Act.Sit: case Act.Greet: sitl = 1f; break;
+                case Act.Sit: case Act.Greet: sitting = 1f; break;
                 case Act.Eat: case Act.Drink: headDown = 1f; break;
                 case Act.Sniff: headDown = 0.6f + 0.2f * Mathf.Sin(t * 3f); break;
-                case Act.Potty: wag = 1f; break;
+                case Act.Potty: potty = 1f; break;
             }
 
             // She only sits once she's stopped and fully up from lying down.
-            _pose = Mathf.MoveTowards(_pose, sleep, dt * 1.5f);
-            _sitAmt = Mathf.MoveTowards(_sitAmt, (sitl > 0f && _pose < 0.05f && !moving) ? 1f : 0f, dt * 2.5f);
+            _lying = Mathf.MoveTowards(_lying, sleep, dt * 1.5f);
+            _sitAmt = Mathf.MoveTowards(_sitAmt, (sitting > 0f && _lying < 0.05f && !moving) ? 1f : 0f, dt * 2.5f);
             // If the sit measurement failed, sitting is skipped and a fallback leg length is used.
             float sit = _sitPose.Ok ? Mathf.SmoothStep(0f, 1f, _sitAmt) : 0f;
             float legLen = _sitPose.Ok ? _sitPose.LegLen : (Breed.Cat ? 0.20f : 0.42f);
@@ -1179,7 +1179,7 @@ namespace MiviLio
             for (int i = 0; i < 4; i++)
             {
                 // Lying folds the front legs −85° and the back legs +85° about x.
-                float lift = _pose * (i < 2 ? -85f : 85f);
+                float lift = _lying * (i < 2 ? -85f : 85f);
                 if (_legs[i] != null)
                 {
                     _legs[i].localRotation = _legRot[i] * Quaternion.Euler(swing[i] + lift, 0f, 0f);
@@ -1189,10 +1189,10 @@ namespace MiviLio
             }
 
             // Down: she loses exactly what her legs give.
-            float lower = legLen * 0.88f * _pose + _sitPose.Drop * sit;
+            float lower = legLen * 0.88f * _lying + _sitPose.Drop * sit;
             float bob = moving ? Mathf.Abs(Mathf.Sin(_phase)) * 0.02f : 0f;     // squash once per footfall
             // Breathing shows only when she is mostly lying down.
-            float breath = _pose > 0.5f ? Mathf.Sin(t * 1.4f) * 0.006f : 0f;
+            float breath = _lying > 0.5f ? Mathf.Sin(t * 1.4f) * 0.006f : 0f;
             _model.localPosition = _modelPos + new Vector3(0f, -lower + bob + breath, 0f);
 
             // Sitting tips her body back.
@@ -1207,9 +1207,9 @@ namespace MiviLio
                 // fades out as she lies down.
                 float dip = _act == Act.Eat || _act == Act.Drink ? Mathf.Sin(t * (_act == Act.Drink ? 9f : 5f)) * 6f : 0f;
                 float nod = _act == Act.Greet || (_act == Act.Sit && _visiting) ? -12f : 0f;
-                float stand = _pose * 22f + _sitPose.Pitch * sit * 0.8f;
+                float stand = _lying * 22f + _sitPose.Pitch * sit * 0.8f;
                 _head.localRotation = _headRot * Quaternion.Euler(48f * headDown + dip + nod + stand,
-                                                                  Mathf.Sin(t * 0.7f + _phase) * (moving ? 4f : 8f) * (1f - _pose), 0f);
+                                                                  Mathf.Sin(t * 0.7f + _phase) * (moving ? 4f : 8f) * (1f - _lying), 0f);
             }
             if (_tail != null)
             {
@@ -1218,8 +1218,8 @@ namespace MiviLio
                 // all of it is damped while she lies down.
                 float eager = Time.time < _wagUntil || _act == Act.Play ? Mathf.Sin(t * (Breed.Cat ? 4f : 14f)) * (Breed.Cat ? 18f : 32f)
                                                                         : Mathf.Sin(t * 1.3f) * 6f;
-                float raise = wag * 35f + (Breed.Cat ? Mathf.Sin(t * 0.9f) * 8f : 0f);
-                _tail.localRotation = _tailRot * Quaternion.Euler(raise * (1f - _pose), eager * (1f - _pose * 0.8f), 0f);
+                float raise = potty * 35f + (Breed.Cat ? Mathf.Sin(t * 0.9f) * 8f : 0f);
+                _tail.localRotation = _tailRot * Quaternion.Euler(raise * (1f - _lying), eager * (1f - _lying * 0.8f), 0f);
             }
         }
 

@@ -42,12 +42,12 @@ internal static class PetSkin
                 var node = nodes[i];
                 // Only nodes with both a skin and a mesh are converted, and names are the only
                 // link between GLB nodes and Unity transforms.
-                if (!node.TryGetProperty("skin", out var sk) || !node.TryGetProperty("mesh", out var me)) continue;
+                if (!node.TryGetProperty("skin", out var skinIndex) || !node.TryGetProperty("mesh", out var meshIndex)) continue;
                 var t = Find(root.transform, node.TryGetProperty("name", out var nm) ? nm.GetString() : null);
                 if (t == null) continue;
 
                 // The joints this node's weights point at, by node index.
-                var skin = skins[sk.GetInt32()];
+                var skin = skins[skinIndex.GetInt32()];
                 var joints = skin.GetProperty("joints");
                 var bones = new Transform[joints.GetArrayLength()];
                 for (int j = 0; j < bones.Length; j++)
@@ -65,7 +65,7 @@ internal static class PetSkin
 
                 // Every part of the mesh's weights, in the order the vertices are in.
                 var weights = new List<BoneWeight>();
-                var prims = r.GetProperty("meshes")[me.GetInt32()].GetProperty("primitives");
+                var prims = r.GetProperty("meshes")[meshIndex.GetInt32()].GetProperty("primitives");
                 foreach (var prim in prims.EnumerateArray())
                 {
                     var attr = prim.GetProperty("attributes");

@@ -187,9 +187,9 @@ public sealed class PetsApp : PhoneApp
                 var bedRow = Row(54);
                 // Beds are looked up around the pet's model, or around Pets.MePos when the pet has
                 // no model.
-                var ahere = pet.Root != null ? pet.Root.position : Pets.MePos;
+                var here = pet.Root != null ? pet.Root.position : Pets.MePos;
                 var mine = Supplies.BedOf(pet.Data.Id);
-                Label(bedRow, "<size=16>Bed: " + Supplies.BedName(mine, ahere, pet.Breed.Cat) + "</size>", 150f);
+                Label(bedRow, "<size=16>Bed: " + Supplies.BedName(mine, here, pet.Breed.Cat) + "</size>", 150f);
                 Button(bedRow, "Next bed", new Color(0.30f, 0.35f, 0.50f), 136f, delegate
                 {
                     _message = NextBed(pet);

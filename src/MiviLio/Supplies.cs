@@ -26,7 +26,7 @@ internal static class Supplies
     internal enum Kind { Bed, Bowls, Toy, Tower }
     private static readonly Dictionary<string, Kind> Kinds = new(StringComparer.OrdinalIgnoreCase);
 
-    private static Material M(string key, UnityEngine.Color c, float metal = 0f, float smooth = 0.2f)
+    private static Material Mat(string key, UnityEngine.Color c, float metal = 0f, float smooth = 0.2f)
         => Models.Mat(key, c, metal, smooth);
 
     public static void Init(MelonMod mod)
@@ -265,8 +265,8 @@ internal static class Supplies
     private static GameObject Bed(string name, float dia, UnityEngine.Color c)
     {
         var root = Root(name);
-        var heavy = M("nps_bed_" + name, c, 0f, 0.08f);
-        var cushion = M("nps_cushion", new UnityEngine.Color(0.88f, 0.83f, 0.74f), 0f, 0.05f);
+        var heavy = Mat("nps_bed_" + name, c, 0f, 0.08f);
+        var cushion = Mat("nps_cushion", new UnityEngine.Color(0.88f, 0.83f, 0.74f), 0f, 0.05f);
         Part(root.transform, PrimitiveType.Cylinder, heavy, new Vector3(0, 0.09f, 0), new Vector3(dia, 0.09f, dia));            // bolster rim
         Part(root.transform, PrimitiveType.Cylinder, cushion, new Vector3(0, 0.11f, 0), new Vector3(dia * 0.76f, 0.075f, dia * 0.76f)); // cushion
         Part(root.transform, PrimitiveType.Sphere, heavy, new Vector3(0, 0.16f, dia * 0.42f), new Vector3(dia * 0.7f, 0.12f, 0.14f)); // bolster end
@@ -281,10 +281,10 @@ internal static class Supplies
     private static GameObject Bowls()
     {
         var root = Root("Bowls");
-        var steel = M("nps_steel", new UnityEngine.Color(0.72f, 0.74f, 0.78f), 0.8f, 0.6f);
-        var food = M("nps_kibble", new UnityEngine.Color(0.45f, 0.27f, 0.12f), 0f, 0.1f);
-        var water = M("nps_water", new UnityEngine.Color(0.35f, 0.6f, 0.85f), 0, 0.95f);
-        var mat = M("nps_mat", new UnityEngine.Color(0.2f, 0.45f, 0.6f), 0f, 0.1f);
+        var steel = Mat("nps_steel", new UnityEngine.Color(0.72f, 0.74f, 0.78f), 0.8f, 0.6f);
+        var food = Mat("nps_kibble", new UnityEngine.Color(0.45f, 0.27f, 0.12f), 0f, 0.1f);
+        var water = Mat("nps_water", new UnityEngine.Color(0.35f, 0.6f, 0.85f), 0, 0.95f);
+        var mat = Mat("nps_mat", new UnityEngine.Color(0.2f, 0.45f, 0.6f), 0f, 0.1f);
         Part(root.transform, PrimitiveType.Cube, mat, new Vector3(0, 0.005f, 0), new Vector3(0.62f, 0.01f, 0.32f));
         // The Food and Water children are named so Spot can find each bowl by name.
         foreach (var (name, x, fill) in new[] { ("Food", -0.15f, food), ("Water", 0.15f, water) })
@@ -303,7 +303,7 @@ internal static class Supplies
         var root = Root(name);
         // Raised by half its diameter so it rests on the floor: the 0.075 ball has its centre at
         // 0.0375.
-        Part(Empty(root.transform, "Toy", Vector3.zero), PrimitiveType.Sphere, M("nps_" + name, c, 0, 0.15f), new Vector3(0, d / 2, 0), Vector3.one * d);
+        Part(Empty(root.transform, "Toy", Vector3.zero), PrimitiveType.Sphere, Mat("nps_" + name, c, 0, 0.15f), new Vector3(0, d / 2, 0), Vector3.one * d);
         Box(root, new Vector3(0, 0.08f, 0), new Vector3(0.2f, 0.16f, 0.2f));
         return root;
     }
@@ -313,7 +313,7 @@ internal static class Supplies
         var root = Ball("Yarn", 0.1f, new UnityEngine.Color(0.95f, 0.45f, 0.65f));
         // Relies on Ball naming its child "Toy"; the loose end is hung on that child.
         var toy = root.transform.Find("Toy");
-        Part(toy, PrimitiveType.Cylinder, M("nps_Yarn", new UnityEngine.Color(0.95f, 0.45f, 0.65f), 0, 0.2f), new Vector3(0.09f, 0.006f, 0.02f), new Vector3(0.012f, 0.06f, 0.012f), new Vector3(0f, 20f, 90f));
+        Part(toy, PrimitiveType.Cylinder, Mat("nps_Yarn", new UnityEngine.Color(0.95f, 0.45f, 0.65f), 0, 0.2f), new Vector3(0.09f, 0.006f, 0.02f), new Vector3(0.012f, 0.06f, 0.012f), new Vector3(0f, 20f, 90f));
         return root;
     }
 
@@ -321,7 +321,7 @@ internal static class Supplies
     {
         var root = Root("Bone");
         var toy = Empty(root.transform, "Toy", Vector3.zero);
-        var m = M("nps_bone", new UnityEngine.Color(0.93f, 0.9f, 0.82f), 0, 0.3f);
+        var m = Mat("nps_bone", new UnityEngine.Color(0.93f, 0.9f, 0.82f), 0, 0.3f);
         Part(toy, PrimitiveType.Cylinder, m, new Vector3(0, 0.035f, 0), new Vector3(0.05f, 0.1f, 0.05f), new Vector3(0, 0, 90)); // shaft
         foreach (var x in new[] { -0.11f, 0.11f })                                                                              // knobs
             foreach (var z in new[] { -0.025f, 0.025f })
@@ -337,10 +337,10 @@ internal static class Supplies
         var colors = new[] { new UnityEngine.Color(0.75f, 0.12f, 0.1f), new UnityEngine.Color(0.92f, 0.92f, 0.9f), new UnityEngine.Color(0.2f, 0.4f, 0.8f) };
         // Six segments from x = -0.125 to 0.125 in 0.05 steps, cycling red, white, blue twice.
         for (int i = 0; i < 6; i++) // a twisted rope laid along the floor
-            Part(toy, PrimitiveType.Cylinder, M("nps_rope" + (i % 3), colors[i % 3], 0, 0.05f), new Vector3(-0.125f + i * 0.05f, 0.025f, 0), new Vector3(0.04f, 0.025f, 0.04f), new Vector3(0, 0, 90));
+            Part(toy, PrimitiveType.Cylinder, Mat("nps_rope" + (i % 3), colors[i % 3], 0, 0.05f), new Vector3(-0.125f + i * 0.05f, 0.025f, 0), new Vector3(0.04f, 0.025f, 0.04f), new Vector3(0, 0, 90));
         // The knots use the white segments' material key.
         foreach (var x in new[] { -0.17f, 0.17f })                                              // knots
-            Part(toy, PrimitiveType.Sphere, M("nps_rope1", colors[1], 0, 0.05f), new Vector3(x, 0.03f, 0), Vector3.one * 0.065f);
+            Part(toy, PrimitiveType.Sphere, Mat("nps_rope1", colors[1], 0, 0.05f), new Vector3(x, 0.03f, 0), Vector3.one * 0.065f);
         Box(root, new Vector3(0, 0.04f, 0), new Vector3(0.42f, 0.08f, 0.1f));
         return root;
     }
@@ -349,8 +349,8 @@ internal static class Supplies
     {
         var root = Root("Mouse");
         var toy = Empty(root.transform, "Toy", Vector3.zero);
-        var body = M("nps_mouse", new UnityEngine.Color(0.55f, 0.55f, 0.58f), 0f, 0.1f);
-        var pink = M("nps_mousepink", new UnityEngine.Color(0.95f, 0.6f, 0.7f), 0f, 0.2f);
+        var body = Mat("nps_mouse", new UnityEngine.Color(0.55f, 0.55f, 0.58f), 0f, 0.1f);
+        var pink = Mat("nps_mousepink", new UnityEngine.Color(0.95f, 0.6f, 0.7f), 0f, 0.2f);
         Part(toy, PrimitiveType.Sphere, body, new Vector3(0, 0.025f, 0), new Vector3(0.05f, 0.045f, 0.09f));   // body
         Part(toy, PrimitiveType.Sphere, pink, new Vector3(0.015f, 0.05f, 0.03f), Vector3.one * 0.02f);          // ears
         Part(toy, PrimitiveType.Sphere, pink, new Vector3(-0.015f, 0.05f, 0.03f), Vector3.one * 0.02f);
@@ -359,8 +359,8 @@ internal static class Supplies
         return root;
     }
 
-    private static Material Carpet => M("nps_carpet", new UnityEngine.Color(0.5f, 0.5f, 0.52f), 0f, 0.02f);
-    private static Material Sisal => M("nps_sisal", new UnityEngine.Color(0.78f, 0.66f, 0.45f), 0f, 0.05f);
+    private static Material Carpet => Mat("nps_carpet", new UnityEngine.Color(0.5f, 0.5f, 0.52f), 0f, 0.02f);
+    private static Material Sisal => Mat("nps_sisal", new UnityEngine.Color(0.78f, 0.66f, 0.45f), 0f, 0.05f);
 
     private static GameObject ScratchPost()
     {
@@ -370,8 +370,8 @@ internal static class Supplies
         Part(root.transform, PrimitiveType.Cube, Carpet, new Vector3(0, 0.69f, 0), new Vector3(0.3f, 0.04f, 0.3f));            // top pad
         // The Toy spot is the ball itself; the string goes up from it to 0.22.
         var toy = Empty(root.transform, "Toy", new Vector3(0.12f, 0.45f, 0f));                                                 // a ball on a piece of string
-        Part(toy, PrimitiveType.Cylinder, M("nps_string", new UnityEngine.Color(0.9f, 0.9f, 0.88f), 0f, 0.2f), new Vector3(0, 0.11f, 0), new Vector3(0.004f, 0.11f, 0.004f));
-        Part(toy, PrimitiveType.Sphere, M("nps_pomred", new UnityEngine.Color(0.85f, 0.15f, 0.2f), 0f, 0.1f), Vector3.zero, Vector3.one * 0.05f);
+        Part(toy, PrimitiveType.Cylinder, Mat("nps_string", new UnityEngine.Color(0.9f, 0.9f, 0.88f), 0f, 0.2f), new Vector3(0, 0.11f, 0), new Vector3(0.004f, 0.11f, 0.004f));
+        Part(toy, PrimitiveType.Sphere, Mat("nps_pomred", new UnityEngine.Color(0.85f, 0.15f, 0.2f), 0f, 0.1f), Vector3.zero, Vector3.one * 0.05f);
         Box(root, new Vector3(0, 0.36f, 0), new Vector3(0.42f, 0.72f, 0.42f));
         return root;
     }
@@ -380,7 +380,7 @@ internal static class Supplies
     {
         var root = Root("CatTower");
         var t = root.transform;
-        var darkCarpet = M("nps_carpetdark", new UnityEngine.Color(0.32f, 0.32f, 0.34f), 0f, 0.02f);
+        var darkCarpet = Mat("nps_carpetdark", new UnityEngine.Color(0.32f, 0.32f, 0.34f), 0f, 0.02f);
         Part(t, PrimitiveType.Cube, Carpet, new Vector3(0, 0.03f, 0), new Vector3(0.7f, 0.06f, 0.6f));                        // base
         float gx = -0.15f;                                                                                                     // the cubby
         Part(t, PrimitiveType.Cube, Carpet, new Vector3(gx - 0.18f, 0.24f, 0), new Vector3(0.03f, 0.36f, 0.42f));             // left side
@@ -398,8 +398,8 @@ internal static class Supplies
         // just on it.
         Empty(t, "Sleep", new Vector3(0, 1.25f, 0.05f));                                                                       // where a cat naps: inside the hole
         var toy = Empty(t, "Toy", new Vector3(0.3f, 0.55f, -0.12f));                                                           // a ball on a string, hung off the side
-        Part(toy, PrimitiveType.Cylinder, M("nps_string", new UnityEngine.Color(0.9f, 0.9f, 0.88f), 0f, 0.2f), new Vector3(0, 0.11f, 0), new Vector3(0.004f, 0.11f, 0.004f));
-        Part(toy, PrimitiveType.Sphere, M("nps_pomblue", new UnityEngine.Color(0.2f, 0.5f, 0.9f), 0f, 0.1f), Vector3.zero, Vector3.one * 0.055f);
+        Part(toy, PrimitiveType.Cylinder, Mat("nps_string", new UnityEngine.Color(0.9f, 0.9f, 0.88f), 0f, 0.2f), new Vector3(0, 0.11f, 0), new Vector3(0.004f, 0.11f, 0.004f));
+        Part(toy, PrimitiveType.Sphere, Mat("nps_pomblue", new UnityEngine.Color(0.2f, 0.5f, 0.9f), 0f, 0.1f), Vector3.zero, Vector3.one * 0.055f);
         // Spans 0 to 1.26, taking in the top perch.
         Box(root, new Vector3(0, 0.63f, 0), new Vector3(0.7f, 1.26f, 0.6f));
         return root;

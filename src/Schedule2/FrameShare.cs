@@ -52,48 +52,48 @@ namespace Schedule2
     /// <summary>The live players, collected once per frame.</summary>
     internal static class PlayerSnap
     {
-        private static int _f = -1;
-        private static readonly List<Player> _l = new List<Player>();
+        private static int _frame = -1;
+        private static readonly List<Player> _players = new List<Player>();
         public static List<Player> List()
         {
             // The same list is returned all frame and refilled on the next, so callers must not
             // keep or change it.
-            if (_f == Time.frameCount) return _l;
-            _f = Time.frameCount;
-            _l.Clear();
+            if (_frame == Time.frameCount) return _players;
+            _frame = Time.frameCount;
+            _players.Clear();
             try
             {
                 Il2CppSystem.Collections.Generic.List<Player> all = Player.PlayerList;
                 int n = all != null ? all.Count : 0;
-                for (int i = 0; i < n; i++) { Player p = all[i]; if (p != null) _l.Add(p); }
+                for (int i = 0; i < n; i++) { Player p = all[i]; if (p != null) _players.Add(p); }
             }
             catch { }
-            return _l;
+            return _players;
         }
     }
 
     /// <summary>The player camera's position, read once per frame.</summary>
     internal static class CamSnap
     {
-        private static int _f = -1;
+        private static int _frame = -1;
         private static bool _ok;
-        private static Vector3 _p;
+        private static Vector3 _pos;
         public static bool Pos(out Vector3 p)
         {
-            if (_f != Time.frameCount)
+            if (_frame != Time.frameCount)
             {
-                _f = Time.frameCount;
+                _frame = Time.frameCount;
                 _ok = false;
                 try
                 {
                     PlayerCamera pc = PlayerSingleton<PlayerCamera>.Instance;
                     Transform t = pc != null && pc.Camera != null ? pc.Camera.transform : Camera.main != null ? Camera.main.transform : null;
-                    if (t != null) { _p = t.position; _ok = true; }
+                    if (t != null) { _pos = t.position; _ok = true; }
                 }
                 catch { }
             }
             // When no camera is found, false is returned and p holds the last position read.
-            p = _p;
+            p = _pos;
             return _ok;
         }
     }
