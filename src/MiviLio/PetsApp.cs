@@ -278,7 +278,7 @@ public sealed class PetsApp : PhoneApp
     private static void Button(GameObject row, string label, Color c, float w, System.Action click)
     {
         // ButtonWithLabel hands back the object, its Button and its label text.
-        var (go, btn, lab) = Schedule2.S2Ui.ButtonWithLabel("B", label, row.transform, c, w, 42f);
+        var (go, btn, lab) = UIFactory.ButtonWithLabel("B", label, row.transform, c, w, 42f);
         var brt = go.GetComponent<RectTransform>();
         // Anchored at the row's right middle with the pivot on its own right edge, so it sits
         // vertically centred and 10 in from the right.

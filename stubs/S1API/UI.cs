@@ -1,4 +1,4 @@
-// Stand-in for S1API (modding API): UIFactory, which builds UnityEngine.UI pieces, and EventHelper.
+// Stand-in for S1API (modding API): UIFactory, which builds UnityEngine.UI pieces (panels, texts, scroll lists, buttons), and EventHelper.
 using System;
 using UnityEngine;
 using UnityEngine.Events;
@@ -67,6 +67,20 @@ namespace S1API.UI
             scrollRect.horizontal = false;
             scrollRect.vertical = true;
             return content;
+        }
+
+        // A button of the given size with its background colour and a label stretched over it.
+        public static (GameObject, Button, Text) ButtonWithLabel(string name, string label, Transform parent, Color bgColor, float width, float height)
+        {
+            var rt = Make(name, parent);
+            rt.sizeDelta = new Vector2(width, height);
+            var image = rt.gameObject.AddComponent<Image>();
+            image.color = bgColor;
+            var button = rt.gameObject.AddComponent<Button>();
+            button.targetGraphic = image;
+            var text = Text("Text", label, rt, 14, TextAnchor.MiddleCenter);
+            Stretch(text.rectTransform);
+            return (rt.gameObject, button, text);
         }
     }
 }
