@@ -502,10 +502,10 @@ internal sealed class Pet
       if (InsideSolid(out solid))
       {
         // Only rise onto a top that is not too far above her
-        float inTop = solid.bounds.max.y;
+        float top = solid.bounds.max.y;
         Vector3 here = Root.position;
         // She must actually go up by more than 5 cm, and the top must be less than 12 m above her.
-        if (inTop - here.y < 12f && SurfaceAbove(here, inTop + 0.5f, out float up) && up > here.y + 0.05f)
+        if (top - here.y < 12f && SurfaceAbove(here, top + 0.5f, out float up) && up > here.y + 0.05f)
         {
           if (_agent != null)
           {
@@ -714,13 +714,13 @@ internal sealed class Pet
     if (UnityEngine.Random.value < Time.deltaTime * 0.8f)
     {
       var dir = Root.forward * UnityEngine.Random.Range(0.3f, 0.9f) + Root.right * UnityEngine.Random.Range(-0.4f, 0.4f);
-      var nxt = _toy.position + dir;
+      var next = _toy.position + dir;
       // A nudge that would take the toy 2.5 m or more from its home is dropped.
-      if (Vector3.Distance(nxt, _toyHome) < 2.5f)   // keep it near where it started
+      if (Vector3.Distance(next, _toyHome) < 2.5f)   // keep it near where it started
       {
-        if (Physics.Raycast(nxt + Vector3.up * 0.8f, Vector3.down, out RaycastHit h, 2.5f, ~0, QueryTriggerInteraction.Ignore))
-          nxt.y = h.point.y + 0.005f;
-        _toy.position = nxt;
+        if (Physics.Raycast(next + Vector3.up * 0.8f, Vector3.down, out RaycastHit h, 2.5f, ~0, QueryTriggerInteraction.Ignore))
+          next.y = h.point.y + 0.005f;
+        _toy.position = next;
       }
       Face(_toy.position);
     }
@@ -787,8 +787,8 @@ internal sealed class Pet
       return;
     }
     if (!Root.gameObject.activeSelf) Root.gameObject.SetActive(true);
-    var plr = player != null ? player.transform : null;
-    Vector3 behind = plr != null ? -plr.forward : Vector3.back;
+    var facing = player != null ? player.transform : null;
+    Vector3 behind = facing != null ? -facing.forward : Vector3.back;
     // A loose ring behind you rather than a single trailing spot, so several
     // pets don't stack up single-file: alternate sides, further out in pairs.
     int idx = Pets.All.IndexOf(this);
@@ -812,10 +812,10 @@ internal sealed class Pet
     }
 
     // You are on another level close by — call her over
-    Vector3 up = me - Root.position; float meY = up.y; up.y = 0f;
+    Vector3 gap = me - Root.position; float rise = gap.y; gap.y = 0f;
     // Called over when you are more than 2.2 m above or below her and less than 25 m away on the
     // flat.
-    if (Mathf.Abs(meY) > 2.2f && up.magnitude < 25f) { ComeTo(); return; }
+    if (Mathf.Abs(rise) > 2.2f && gap.magnitude < 25f) { ComeTo(); return; }
 
     // Too close: step out of your way
     if (toMe < 1.1f)
@@ -880,26 +880,26 @@ internal sealed class Pet
     _lying = Mathf.MoveTowards(_lying, sleep, dt * 1.5f);
 
     // Four feet — FL,FR,BL,BR — two diagonal pairs swinging together.
-    float sh = Breed.Cat ? 0.2f : 0.42f;
-    float sw = moving ? Mathf.Sin(_phase) * Mathf.Lerp(25f, 40f, Mathf.InverseLerp(0.5f, 5f, speed)) : 0f;
-    var wish = new float[4];
+    float legLen = Breed.Cat ? 0.2f : 0.42f;
+    float stride = moving ? Mathf.Sin(_phase) * Mathf.Lerp(25f, 40f, Mathf.InverseLerp(0.5f, 5f, speed)) : 0f;
+    var swing = new float[4];
     // FL with BR and FR with BL swing together, opposite each other.
-    wish[0] = sw; wish[3] = sw;
-    wish[1] = -sw; wish[2] = -sw;
-    wish[2] += -75f * sit + -55f * potty;
-    wish[3] += -75f * sit + -55f * potty;
-    wish[0] += -60f * play;
-    wish[1] += -60f * play;
+    swing[0] = stride; swing[3] = stride;
+    swing[1] = -stride; swing[2] = -stride;
+    swing[2] += -75f * sit + -55f * potty;
+    swing[3] += -75f * sit + -55f * potty;
+    swing[0] += -60f * play;
+    swing[1] += -60f * play;
     for (int i = 0; i < 4; i++)
     {
       // Sleeping folds the front legs forward and the back legs back, 85° at full pose.
       float fold = _lying * (i < 2 ? -85f : 85f);
-      if (_legs[i] != null) _legs[i].localRotation = _legRot[i] * Quaternion.Euler(wish[i] + fold, 0f, 0f);
+      if (_legs[i] != null) _legs[i].localRotation = _legRot[i] * Quaternion.Euler(swing[i] + fold, 0f, 0f);
     }
 
     // Sleeping, sitting, squatting and playing lower her; walking adds a
     // little bounce, sleeping a slow breath.
-    float settle = sh * (0.85f * _lying + 0.3f * sit + 0.3f * potty + 0.25f * play);
+    float settle = legLen * (0.85f * _lying + 0.3f * sit + 0.3f * potty + 0.25f * play);
     float spring = moving ? Mathf.Abs(Mathf.Sin(_phase)) * 0.02f : 0f;
     float breath = _lying > 0.5f ? Mathf.Sin(now * 1.4f) * 0.006f : 0f;
     _model.localPosition = _modelPos + new Vector3(0f, -settle + spring + breath, 0f);
