@@ -238,17 +238,17 @@ namespace EvsaLin.ElleFen
                         // One pixel per instance, r, g, b holding x, y, z relative to
                         // PositionOffset; the walk stops at the smaller of instance and pixel
                         // count.
-                        int count = Math.Min(data.InstanceCount, ((Il2CppArrayBase<Color>)px).Length);
-                        Vector3 pOff = data.PositionOffset;
+                        int count = Math.Min(data.InstanceCount, px.Length);
+                        Vector3 offset = data.PositionOffset;
                         int marked = 0;
                         for (int i = 0; i < count; i++)
                         {
-                            Color p = ((Il2CppArrayBase<Color>)px)[i];
-                            if (!Cleared(p.r + pOff.x, p.b + pOff.z, 2.5f)) continue;
+                            Color p = px[i];
+                            if (!Cleared(p.r + offset.x, p.b + offset.z, 2.5f)) continue;
                             // Puts the tree at world height -5000: an offset y of 12 gives g =
                             // -5012.
-                            p.g = -5000f - pOff.y;
-                            ((Il2CppArrayBase<Color>)px)[i] = p;
+                            p.g = -5000f - offset.y;
+                            px[i] = p;
                             marked++;
                         }
                         // No tree hit: the copy is destroyed and the pot keeps its original,

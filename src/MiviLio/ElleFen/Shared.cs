@@ -212,13 +212,13 @@ namespace MiviLio.ElleFen
                 int comma = s.IndexOf(',', pos);
                 int colon = comma < 0 ? -1 : s.IndexOf(':', comma);
                 if (comma < 0 || colon < 0
-                    || !int.TryParse(s.Substring(pos, comma - pos), out int kl)
-                    || !int.TryParse(s.Substring(comma + 1, colon - comma - 1), out int vl))
+                    || !int.TryParse(s.Substring(pos, comma - pos), out int keyLen)
+                    || !int.TryParse(s.Substring(comma + 1, colon - comma - 1), out int valueLen))
                     break;
                 int body = colon + 1;
-                if (kl < 0 || vl < 0 || body + kl + vl > s.Length) break;
-                yield return (s.Substring(body, kl), s.Substring(body + kl, vl));
-                pos = body + kl + vl;
+                if (keyLen < 0 || valueLen < 0 || body + keyLen + valueLen > s.Length) break;
+                yield return (s.Substring(body, keyLen), s.Substring(body + keyLen, valueLen));
+                pos = body + keyLen + valueLen;
             }
         }
 

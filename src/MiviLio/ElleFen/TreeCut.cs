@@ -297,20 +297,20 @@ namespace MiviLio.ElleFen
                         Il2CppStructArray<Color> px = tex.GetPixels();
                         var off = d.PositionOffset;
                         // Pixels past the instance count hold no tree.
-                        int n = System.Math.Min(d.InstanceCount, ((Il2CppArrayBase<Color>)px).Length);
+                        int n = System.Math.Min(d.InstanceCount, px.Length);
                         int cut = 0;
                         for (int i = 0; i < n; i++)
                         {
                             // Positions are stored relative to PositionOffset. Adding it gives the
                             // world x and z that the clearings use.
-                            var c = ((Il2CppArrayBase<Color>)px)[i];
+                            var c = px[i];
                             // Drop the tree far below the ground.
                             if (Cleared(c.r + off.x, c.b + off.z, 2.5f))
                             {
                                 // The tree's world height becomes -5000. Example: an offset y of
                                 // 12 gives g = -5012.
                                 c.g = -5000f - off.y;
-                                ((Il2CppArrayBase<Color>)px)[i] = c;
+                                px[i] = c;
                                 cut++;
                             }
                         }
