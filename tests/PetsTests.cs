@@ -19,7 +19,7 @@ namespace Tests;
 /// <summary>The pets: adopted through the phone app, their rows, their menu, their day, saved and loaded.</summary>
 public class PetsTests
 {
-    // Job 2: the app's "Adopt" button refuses, then pays from the bank first and the rest from cash.
+    // The app's "Adopt" button refuses, then pays from the bank first and the rest from cash.
     [Fact]
     public void AdoptRefusesThenPaysBankFirstAndShowsThePetsRow()
     {
@@ -57,7 +57,7 @@ public class PetsTests
         Assert.Equal("Rex 2", Pets.All[1].Data.Name);
     }
 
-    // Job 3: "Next mode" cycles the modes, "Call my pets to me" brings them over.
+    // "Next mode" cycles the modes, "Call my pets to me" brings them over.
     [Fact]
     public void NextModeCyclesAndCallBringsThePetsOver()
     {
@@ -84,7 +84,7 @@ public class PetsTests
         Assert.All(Pets.All, p => Assert.True(Vector3.Distance(p.Root.position, Player.Local.transform.position) < 2f, p.Root.position.ToString()));
     }
 
-    // Job 5: the prompt, E opens the menu, a mode button sets the mode and closes it, Escape closes it.
+    // The prompt, E opens the menu, a mode button sets the mode and closes it, Escape closes it.
     [Fact]
     public void LookingAtAPetPromptsAndItsMenuSetsTheMode()
     {
@@ -129,7 +129,7 @@ public class PetsTests
         Time.Step();
     }
 
-    // Job 6: Routine walks to a station piece and does that there; Follow me keeps up, hidden in a vehicle;
+    // Routine walks to a station piece and does that there; Follow me keeps up, hidden in a vehicle;
     // back to Routine she walks at her own pace and shows again; far away nothing runs; a wall off the mesh ends a walk.
     [Fact]
     public void APetsDayRoutineFollowAndRest()
@@ -180,7 +180,7 @@ public class PetsTests
         Assert.True(buddy.Root.position.x > bed.x + 4f, buddy.DevState());
     }
 
-    // Job 7: two pets are saved with the game, come back on load, and go when leaving to the menu.
+    // Two pets are saved with the game, come back on load, and go when leaving to the menu.
     [Fact]
     public void PetsAreSavedLoadedAndTornDown()
     {

@@ -26,7 +26,7 @@ public class SuppliesTests
         ("nps_bone", 15f), ("nps_rope", 15f), ("nps_mouse", 8f), ("nps_scratch", 45f), ("nps_cattower", 250f),
     };
 
-    // Job 8: buy a bowl set, put it down, save, load, the pet eats there, pick it up.
+    // Buy a bowl set, put it down, save, load, the pet eats there, pick it up.
     [Fact]
     public void BoughtBowlsArePlacedSavedLoadedEatenFromAndPickedUp()
     {
@@ -76,7 +76,7 @@ public class SuppliesTests
         Assert.Equal(1, PlayerInventory.Instance.GetAmountOfItem("nps_bowls"));
     }
 
-    // Job 4: "Next bed" goes starter -> nearer bed -> farther bed -> starter, skipping another pet's bed.
+    // "Next bed" goes starter -> nearer bed -> farther bed -> starter, skipping another pet's bed.
     [Fact]
     public void NextBedCyclesTheFreeBedsNearThePet()
     {

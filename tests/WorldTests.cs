@@ -21,7 +21,7 @@ namespace Tests;
 /// <summary>The start, the police dogs, silent notifications, people kept drawn and the menu dog.</summary>
 public class WorldTests
 {
-    // Job 1: the start, before any scene, sets up the preferences and logs the loaded line; the game's managers come later, and its load and save are seen.
+    // The start, before any scene, sets up the preferences and logs the loaded line; the game's managers come later, and its load and save are seen.
     [Fact]
     public void StartBeforeAnySceneLogsLoadedAndSeesTheLoadAndTheSave()
     {
@@ -43,7 +43,7 @@ public class WorldTests
         Assert.True(File.Exists(Path.Combine(MelonEnvironment.UserDataDirectory, "MiviLio", "Saves", "start.json")));
     }
 
-    // Job 9: a police dog heels, smells what the player carries; a retired police dog growls and earns a tip.
+    // A police dog heels, smells what the player carries; a retired police dog growls and earns a tip.
     [Fact]
     public void PoliceDogsSniffAndARetiredOneGrowlsAndEarnsATip()
     {
@@ -85,7 +85,7 @@ public class WorldTests
         Assert.True(GameObject.Find("MiviLio_K9") == null || GameObject.Find("MiviLio_K9").transform.childCount == 0);
     }
 
-    // Job 10: notifications arrive without the sound while SilentNotifications is on.
+    // Notifications arrive without the sound while SilentNotifications is on.
     [Fact]
     public void NotificationsAreSilentWhileThePreferenceIsOn()
     {
@@ -96,7 +96,7 @@ public class WorldTests
         Assert.Equal(new[] { false, true }, NotificationsManager.Shown.Where(n => n.title == "Game").Select(n => n.playSound));
     }
 
-    // Job 11: every 3 s the avatars are kept drawn out to 100 m; larger ranges stay.
+    // Every 3 s the avatars are kept drawn out to 100 m; larger ranges stay.
     [Fact]
     public void PeopleAreKeptDrawnOutTo100Metres()
     {
@@ -109,7 +109,7 @@ public class WorldTests
         Assert.Equal((150f, 10000f), (oscar.Avatar._cullingRange, oscar.Avatar._visibilityRangeSqr));
     }
 
-    // Job 12: the first pet of the newest save sits beside the menu avatar; another scene removes it.
+    // The first pet of the newest save sits beside the menu avatar; another scene removes it.
     [Fact]
     public void TheMenuDogIsTheNewestSavesFirstPet()
     {
