@@ -303,11 +303,11 @@ namespace MiviLio
                 ? Models.Mat("yarn", new Color(0.95f, 0.45f, 0.65f), metallic: 0f, smooth: 0.1f)
                 : Models.Mat("ball", new Color(0.85f, 0.85f, 0.10f), metallic: 0f, smooth: 0.4f);
 
-            // s is the bowl width. The water bowl sits one width plus 0.08 to the right of the
+            // bowlSize is the bowl width. The water bowl sits one width plus 0.08 to the right of the
             // food bowl; for a dog that is 0.55 + 0.24 + 0.08 = 0.87.
-            float s = Breed.Cat ? 0.16f : 0.24f;
-            _food = Bowl("Food", new Vector3(0.55f, 0f, 0.2f), s, bowl, kibble);
-            _water = Bowl("Water", new Vector3(0.55f + s + 0.08f, 0f, 0.2f), s, bowl, water);
+            float bowlSize = Breed.Cat ? 0.16f : 0.24f;
+            _food = Bowl("Food", new Vector3(0.55f, 0f, 0.2f), bowlSize, bowl, kibble);
+            _water = Bowl("Water", new Vector3(0.55f + bowlSize + 0.08f, 0f, 0.2f), bowlSize, bowl, water);
 
             // In station space the bed sits 0.9 to the left and the toy 1.1 ahead; the station's
             // Yaw turns the whole layout.
@@ -330,8 +330,8 @@ namespace MiviLio
             _toy = new GameObject("Toy").transform;
             _toy.SetParent(_station.transform, false);
             _toy.localPosition = new Vector3(0f, 0f, 1.1f);
-            float ts = Breed.Cat ? 0.08f : 0.11f;
-            Prim(PrimitiveType.Sphere, _toy, new Vector3(0f, ts * 0.5f, 0f), Vector3.one * ts, toyMat);
+            float toySize = Breed.Cat ? 0.08f : 0.11f;
+            Prim(PrimitiveType.Sphere, _toy, new Vector3(0f, toySize * 0.5f, 0f), Vector3.one * toySize, toyMat);
 
             // The pieces are grounded before _toyHome is recorded, so the toy's home includes the
             // real floor height.
