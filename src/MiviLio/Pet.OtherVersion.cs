@@ -911,7 +911,7 @@ internal sealed class Pet
       float look = _act == Act.Eat || _act == Act.Drink ? Mathf.Sin(now * (_act == Act.Drink ? 9f : 5f)) * 6f : 0f;
       float nod = _act == Act.Greet || (_act == Act.Sit && _visiting) ? -12f : 0f;
       float curled = _lying * 22f;   // sleeping, head comes down
-      _head.localRotation = _headRot * Quaternion.Euler(48f * eat + look + nod + curled + 20f * sit * 0f, Mathf.Sin(now * 0.7f + _phase) * (moving ? 4f : 8f) * (1f - _lying), 0f);
+      _head.localRotation = _headRot * Quaternion.Euler(48f * eat + look + nod + curled, Mathf.Sin(now * 0.7f + _phase) * (moving ? 4f : 8f) * (1f - _lying), 0f);
     }
     if (_tail != null)
     {
