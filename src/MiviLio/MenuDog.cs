@@ -224,7 +224,7 @@ namespace MiviLio
             for (int i = 0; i < 4; i++)
             {
                 if (_legs[i] == null) continue;
-                float swing = i >= 2 ? -75f : 0f;                                 // back legs folded under
+                float swing = i >= 2 ? -75f : 0f;                                   // back legs folded under
                 _legs[i].localRotation = _legRot[i] * Quaternion.Euler(swing, 0, 0);
             }
             float bob = Mathf.Sin(t * 1.6f) * 0.005f;
